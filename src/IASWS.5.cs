@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Services;
 using System.Web.Configuration;
-using Constants;
 using System.Runtime.InteropServices.Expando;
 using System.Data.SqlClient;
 using System.Xml.Serialization;

@@ -547,7 +547,7 @@ public partial class IASWS : System.Web.Services.WebService{
         if (!VerificaTempoComando(Usuario, 45))
         {
             WSLog.GravaLog(1, "ERRO - Intervalo entre chamadas muito pequeno");
-            return cRetorno.MontaRetorno("202");
+            return cRetorno.MontaRetorno("-202");
         }
 
         WSLog.GravaLog(2, "Inicio");

@@ -100,9 +100,9 @@ namespace UtilsRoot {
 
 		static private string IncSecao(string sXML, string sSecao, string sVar, string sVal)
 		{
-			// Builds " <SecaoVar> val <\SecaoVar> " appended to sXML. Example: IncSecao("", "A_",
-			// "B", "1") returns "  <A_B> 1 <\A_B> ".
-			const string tpl = "{0} <{1}{2}> {3} <\\{4}{5}> ";
+			// Builds " <SecaoVar> val </SecaoVar> " appended to sXML. Example: IncSecao("", "A_",
+			// "B", "1") returns "  <A_B> 1 </A_B> ".
+			const string tpl = "{0} <{1}{2}> {3} </{4}{5}> ";
 			return string.Format(tpl, sXML, sSecao, sVar, sVal, sSecao, sVar);
 		}
 
@@ -115,11 +115,10 @@ namespace UtilsRoot {
 			string strXML = "";
 
 			aux = ComplementoEvt;
-			// Hex2Int/10 is integer division before the value is widened to double. So 0x007B =
-			// 123 becomes 12 and prints as "12.0".
-			dVolt = Hex2Int(aux.Substring(12,4)) / 10;
+			// Tenths of a volt: 0x007B = 123 prints as "12.3".
+			dVolt = Hex2Int(aux.Substring(12,4)) / 10.0;
 			strXML = IncSecao(strXML, "RISOLAR_", "Tensao_Bat", string.Format("{0,7:N1}", dVolt));
-			dVolt = Hex2Int(aux.Substring(8,4)) / 10;
+			dVolt = Hex2Int(aux.Substring(8,4)) / 10.0;
 			strXML = IncSecao(strXML, "RISOLAR_", "Tensao_Painel", string.Format("{0,7:N1}", dVolt));
 			iPos = Hex2Int(aux.Substring(4,2));
 			strXML = IncSecao(strXML, "RISOLAR_", "Corrente_Bat", string.Format("{0}", iPos));
@@ -334,7 +333,7 @@ namespace UtilsRoot {
 			string strXML = "<OrdemEnvioAlvo> " + IdAlvo.ToString() + " </OrdemEnvioAlvo> ";
 			// Takes the most recent configuration of the target for the terminal that belongs to a
 			// remote operation with diagnostic 0.
-			string sqlCmd= "SELECT TOP 1 Nome_Alvo FROM tCfgAlvoVeic CAV INNER JOIN tOpRemota OP ON CAV.IdSequencia = OP.IdSequencia WHERE OP.DiagnosticoOpRemota = 0 AND CAV.IdTerminal = " + IdTerminal.ToString() + " AND  CAV.NumOrdemRef = " + IdAlvo.ToString() + " \x001DORDER BY CAV.IdSequencia DESC ";
+			string sqlCmd= "SELECT TOP 1 Nome_Alvo FROM tCfgAlvoVeic CAV INNER JOIN tOpRemota OP ON CAV.IdSequencia = OP.IdSequencia WHERE OP.DiagnosticoOpRemota = 0 AND CAV.IdTerminal = " + IdTerminal.ToString() + " AND  CAV.NumOrdemRef = " + IdAlvo.ToString() + " ORDER BY CAV.IdSequencia DESC ";
 			OSS conexao = new OSS(sqlCmd, "dbZalnoNo");
 			try
 			{
@@ -2011,7 +2010,7 @@ namespace UtilsRoot {
             
             // isola valor do ValToken e grava valor no IdToken/ValToken q sera enviado
             pTempValToken = "";
-            for(; IdTokenPos < Post.Length - 1 && (Post[IdTokenPos] != ',' && Post[IdTokenPos] != '#'); IdTokenPos++) {
+            for(; IdTokenPos < Post.Length && (Post[IdTokenPos] != ',' && Post[IdTokenPos] != '#'); IdTokenPos++) {
             	pTempValToken = pTempValToken + Post[IdTokenPos];
             }
             

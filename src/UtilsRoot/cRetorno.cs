@@ -31,7 +31,7 @@ namespace UtilsRoot
             retornos.Add("-200", "Usuario ou Senha Invalida!!!");
             retornos.Add("-201", "Intervalo entre chamadas muito pequeno. Favor aguardar "+ cToken.TempoEntreChamadas.ToString() + " milesegundos");
             retornos.Add("-202", "Intervalo entre chamadas muito pequeno. Favor aguardar " + cToken.TempoEntreComandos.ToString() + " milesegundos");
-            retornos.Add("-203", "Erro enviando comando!!!"); 
+            retornos.Add("203", "Erro enviando comando!!!"); 
             retornos.Add("-204", "Parametro Inválido!!!");
 
         }

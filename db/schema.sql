@@ -45,7 +45,7 @@ CREATE TABLE tTelecomando (IdSequencia INTEGER PRIMARY KEY AUTOINCREMENT, IdSeqM
     Port INTEGER, Operadora INTEGER, CallProgress INTEGER, Tentativas INTEGER);
 CREATE TABLE tUltimoTelecomando (IdTerminal INTEGER, CodMsg INTEGER, IdSequencia INTEGER, Status INTEGER,
     PRIMARY KEY (IdTerminal, CodMsg));
-CREATE TABLE tOpRemota (IdSequencia INTEGER PRIMARY KEY, IdTerminal INTEGER, DiagnosticoOpRemota INTEGER);
+CREATE TABLE tOpRemota (IdSequencia INTEGER PRIMARY KEY, DiagnosticoOpRemota INTEGER);
 CREATE TABLE tMensagemEnv (IdSequencia INTEGER PRIMARY KEY, Texto TEXT, ConfLeitura TEXT, StatusRec TEXT, IdMensagem INTEGER);
 CREATE TABLE tTeleEvento (IdSequencia INTEGER PRIMARY KEY, IdTerminal INTEGER, CodMsg INTEGER, IdSeqMsg INTEGER,
     DataHoraEm TEXT, DataHoraRec TEXT, Evento INTEGER, TecnologiaEvento INTEGER, Localizacao TEXT);
@@ -93,8 +93,12 @@ CREATE TABLE TPerfilAlvo (IdPerfil INTEGER PRIMARY KEY, Nome TEXT);
 CREATE TABLE TPerfilCerca (IdPerfil INTEGER PRIMARY KEY, Nome TEXT);
 
 -- Operations and configuration profiles
-CREATE TABLE tOpcoesOperacao (IdOpcao INTEGER PRIMARY KEY, NomeOpcao TEXT, CodMsgHex INTEGER,
+CREATE TABLE tOpcoesOperacao (IdOpcao INTEGER PRIMARY KEY, NomeOpcao TEXT, CodMsgHex TEXT,
     TabelaConf TEXT, FlagCentralRastSeg TEXT);
+-- A configuration table of the kind that tOpcoesOperacao.TabelaConf names: the rows with
+-- IdTerminal 0 and IdSequencia 0 are the profiles' templates, the others their associations.
+CREATE TABLE tCfgPerfil (IdConfig INTEGER, IdTerminal INTEGER, IdSequencia INTEGER, NomeConfig TEXT,
+    FlagCentralRastSeg TEXT, FlagCentralSegRast TEXT);
 CREATE TABLE tOperacao (IdOperacao INTEGER PRIMARY KEY, Nome TEXT);
 CREATE TABLE tItensOperacao (IdOperacao INTEGER, IdConfiguracao INTEGER, NomeConfiguracao TEXT,
     IdOpcao INTEGER, NomeOpcaoConf TEXT);
@@ -107,6 +111,7 @@ CREATE TABLE tTransItensOperacao (IdTransOperacao INTEGER, IdConfiguracao INTEGE
 CREATE TABLE tModTransicao (idModTransicao INTEGER PRIMARY KEY, Descricao TEXT, Sistema INTEGER,
     StatusHomologacao INTEGER);
 CREATE TABLE tCfgTransicao (IdSequencia INTEGER PRIMARY KEY, IdTerminal INTEGER, IdModTransicao INTEGER,
-    Origem TEXT, IdUsuario INTEGER, DataHoraEm TEXT);
+    Descricao TEXT, Origem TEXT, IdUsuario INTEGER, DataHoraEm TEXT);
+-- Items of a transition table sent (IdSequencia of its command), and of each model (IdSequencia 0)
 CREATE TABLE tCfgItemTransicao (IdSequencia INTEGER, IdModTransicao INTEGER, Classe INTEGER,
     IdFuncProg INTEGER, DescricaoFuncProg TEXT);

@@ -99,9 +99,9 @@ public partial class IASWS : System.Web.Services.WebService{
                 foreach (MsgFmtCampos aCampo in vFCampos)
                 {
                     // se mudou a macro, insere novo cabeçalho
-                    if (theName != aCampo.sNome)
+                    if (theName != aCampo.sNomeMacro)
                     {
-                        theName = aCampo.sNome;
+                        theName = aCampo.sNomeMacro;
                         // cria cabecalho da MF
                         iSeqMacro=0;
                         DBGen.INSERE_MF(aCampo.idMacro, 0, aCampo.sNomeMacro + "-" + patternID.ToString(),

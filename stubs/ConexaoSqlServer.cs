@@ -14,6 +14,7 @@ namespace SqlServerStandIn
         {
             SqliteFunction.RegisterFunction(typeof(FuncaoGetDate));
             SqliteFunction.RegisterFunction(typeof(FuncaoDateDiff));
+            SqliteFunction.RegisterFunction(typeof(FuncaoGetStatusTeleCmd));
         }
 
         public override string ConnectionString

@@ -117,6 +117,13 @@ namespace SqlServerStandIn
             sql = Regex.Replace(sql, "(\u0001\\d+\u0002)\\s*\\+", "$1 ||", Op);
             sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", Op);
             sql = Regex.Replace(sql, @"\bDATEDIFF\s*\(\s*(\w+)\s*,", "DATEDIFF('$1',", Op);
+            // The center's functions, as plain queries of the tables: the programmable functions of
+            // a transition table model (its template items, IdSequencia 0), and whether a model
+            // can go to a terminal (the model exists and the vehicle uses programmable functions).
+            sql = Regex.Replace(sql, @"\bModeloDependencias\s*\(([^(),]*)\)",
+                "(SELECT IdFuncProg FROM tCfgItemTransicao WHERE IdSequencia = 0 AND Classe = 10 AND IdModTransicao = $1)", Op);
+            sql = Regex.Replace(sql, @"\bConsistencia_Tabela_Transicoes\s*\(([^(),]*),([^(),]*)\)",
+                "(EXISTS (SELECT 1 FROM tModTransicao WHERE idModTransicao = $1) AND EXISTS (SELECT 1 FROM tVeiculo WHERE IdTerminal = $2 AND UsaFuncaoProgramavel = 1))", Op);
 
             MatchCollection selects = Regex.Matches(sql, @"\bSELECT\b", Op);
             for (int k = selects.Count - 1; k >= 0; k--)

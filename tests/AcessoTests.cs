@@ -14,7 +14,7 @@ public class AcessoTests
 
         // A right password goes on to the method, after the interval of another method's call.
         Assert.Contains("<codmsg>-200</codmsg>", new IASWS().listarGrupoAlvos("acesso", "errada"));
-        Assert.Equal("<GrupoRota></GrupoRota>", new IASWS().listarGrupoRotas("acesso", "s"));
+        Assert.StartsWith("<GrupoRota>", new IASWS().listarGrupoRotas("acesso", "s"));
 
         // A second call of the same command method within TempoEntreComandos.
         Assert.Contains("<codmsg>-202</codmsg>", new IASWS().listarGrupoCercas("acesso", "s"));

@@ -1,0 +1,97 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>
+/// J9, J10: pre-defined and formatted messages.
+/// </summary>
+public class MensagensTests
+{
+    private static string Tokens(string idSequencia, string coluna)
+    {
+        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select CodMsg, Tokens1, Tokens2 from tTelecomando where IdSequencia = " + idSequencia, "dbZalnoNo"))
+        {
+            o.dr.Read();
+            return o.dr[coluna].ToString();
+        }
+    }
+
+    [Fact]
+    public void MensagemPreDefinidaListadaEEnviada()
+    {
+        Banco.Executa("INSERT INTO tMensagemPre_DPlus (IdMsg, IdMsgSub, Mensagem) VALUES (40, 0, 'LIGUE PARA A CENTRAL')");
+        Banco.Executa("INSERT INTO tMensagemPre_DPlus (IdMsg, IdMsgSub, Mensagem) VALUES (41, 0, 'CARGA OK?')");
+        Banco.Executa("INSERT INTO tMensagemPre_DPlus (IdMsg, IdMsgSub, Mensagem) VALUES (41, 1, 'SIM')");
+        Banco.Executa("INSERT INTO tMensagemPre_DPlus (IdMsg, IdMsgSub, Mensagem) VALUES (41, 2, 'NAO')");
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (8001, 5300)");
+        IASWS ws = Banco.Servico("mpd");
+
+        Assert.Equal("<MensagensPreDefinidas><MensagemPre><IdMensagemPre> 320 </IdMensagemPre><Mensagem> LIGUE PARA A CENTRAL </Mensagem></MensagemPre>"
+            + "<MensagemPre><IdMensagemPre> 328 </IdMensagemPre><Mensagem> CARGA OK? SIM </Mensagem></MensagemPre>"
+            + "<MensagemPre><IdMensagemPre> 329 </IdMensagemPre><Mensagem> CARGA OK? NAO </Mensagem></MensagemPre></MensagensPreDefinidas>",
+            ws.ObtemMensagensPreDefinidas("mpd", "s"));
+
+        string r = ws.enviaMensagemPreDefinida("mpd", "s", "320", "7", "1", "0", "<Veiculo><IdTerminal>8001</IdTerminal><IdTerminal>8999</IdTerminal></Veiculo>");
+        Match m = Regex.Match(r, "^<MsgPreDef><StatusXMLVeic>0</StatusXMLVeic><StatusCmd>0</StatusCmd><Veiculo><idTerminal>8001</idTerminal><Status>CMD_(\\d+)</Status></Veiculo><Veiculo><idTerminal>8999</idTerminal><Status>ERR_-4</Status></Veiculo></MsgPreDef>$");
+        Assert.True(m.Success, r);
+        string id = m.Groups[1].Value;
+        Assert.Equal("96", Tokens(id, "CodMsg"));
+        Assert.Equal("E4,1,0#D5,3,320", Tokens(id, "Tokens1"));
+        Assert.Equal("29,1,1#24,1,0#25,1,7", Tokens(id, "Tokens2"));
+        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select Texto from tMensagemEnv where IdSequencia = " + id, "dbZalnoNo"))
+        {
+            Assert.True(o.dr.Read());
+            Assert.Equal("LIGUE PARA A CENTRAL", o.dr[0].ToString());
+        }
+    }
+
+    private const string Campos = "<MsgFmt><Macro><NroSeqMacro>501</NroSeqMacro><NomeMacro>Entrega</NomeMacro>"
+        + "<Campo><NomeCampo>NF</NomeCampo><TamCampo>10</TamCampo><LinCampo>1</LinCampo><ColCampo>1</ColCampo><PosEdCampo>0</PosEdCampo><ObrigCampo>1</ObrigCampo><TipoCampo>1</TipoCampo></Campo>"
+        + "<Campo><NomeCampo>Cliente</NomeCampo><TamCampo>20</TamCampo><LinCampo>2</LinCampo><ColCampo>1</ColCampo><PosEdCampo>0</PosEdCampo><ObrigCampo>0</ObrigCampo><TipoCampo>2</TipoCampo></Campo>"
+        + "<Campo><NomeCampo>Volumes</NomeCampo><TamCampo>5</TamCampo><LinCampo>3</LinCampo><ColCampo>1</ColCampo><PosEdCampo>0</PosEdCampo><ObrigCampo>1</ObrigCampo><TipoCampo>1</TipoCampo></Campo>"
+        + "</Macro></MsgFmt>";
+
+    [Fact]
+    public void MensagemFormatadaConfiguradaListadaAssociadaEEnviada()
+    {
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (8002, 5300)");
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (8003, 5300)");
+        IASWS ws = Banco.Servico("mf");
+
+        string r = ws.configuraMensagemFormatada("mf", "s", "<Veiculo><IdTerminal>8002</IdTerminal></Veiculo>", "", "Entregas", "1", "2", "0", Campos);
+        Assert.Matches("^<MsgFmt><StatusXMLVeic>0</StatusXMLVeic><StatusXMLMsg>0</StatusXMLMsg><Veiculo><idTerminal>8002</idTerminal><Status>CMD_\\d+</Status></Veiculo></MsgFmt>$", r);
+
+        string grupos = ws.ObtemGruposMensagensFormatadas("mf", "s");
+        string idGrupo = Regex.Match(grupos, "<IdGrupo>(\\d+)</IdGrupo><NomeGrupo>Entregas</NomeGrupo>").Groups[1].Value;
+        Assert.NotEqual("", idGrupo);
+
+        string macro = "<MensagemFormatada><IdMensagemFormatada>501</IdMensagemFormatada><NroSeqMacro>1f5</NroSeqMacro><TE>1</TE><TC>2</TC><NomeMensagemFormatada>ENTREGA-" + idGrupo + "</NomeMensagemFormatada><idGrupo>" + idGrupo + "</idGrupo>"
+            + "<Campo><IdCampo>1</IdCampo><NomeCampo>NF</NomeCampo><TamCampo>10</TamCampo><ObrigCampo>1</ObrigCampo><TipoCampo>1</TipoCampo></Campo>"
+            + "<Campo><IdCampo>2</IdCampo><NomeCampo>CLIENTE</NomeCampo><TamCampo>20</TamCampo><ObrigCampo>0</ObrigCampo><TipoCampo>2</TipoCampo></Campo>"
+            + "<Campo><IdCampo>3</IdCampo><NomeCampo>VOLUMES</NomeCampo><TamCampo>5</TamCampo><ObrigCampo>1</ObrigCampo><TipoCampo>1</TipoCampo></Campo></MensagemFormatada>";
+        Assert.Contains(macro, ws.ObtemMensagensFormatadas("mf", "s"));
+        Assert.Equal("<MensagensFormatadas>" + macro + "</MensagensFormatadas>", ws.ObtemMensagensFormatadasPorGrupo("mf", "s", idGrupo));
+
+        Assert.Matches("<Veiculo><idTerminal>8003</idTerminal><Status>CMD_\\d+</Status></Veiculo>", ws.AssociaMensagemFormatada("mf", "s", "<Veiculo><IdTerminal>8003</IdTerminal></Veiculo>", int.Parse(idGrupo)));
+
+        string envio = ws.enviaMensagemFormatada("mf", "s", "8003", "501", "NF123", "1", "9");
+        string id = Regex.Match(envio, "^CMD_(\\d+)$").Groups[1].Value;
+        Assert.Equal("106", Tokens(id, "CodMsg"));
+        Assert.Equal("NF123".PadRight(35), Tokens(id, "Tokens2"));
+    }
+
+    [Fact]
+    public void ErrosDoXmlDosCampos()
+    {
+        MsgFmtCampos[] campos = new MsgFmtCampos[0];
+        Assert.Equal("-1", XMLGen.getMF_Campos("<MSGFMT><MACRO>", ref campos));
+
+        campos = new MsgFmtCampos[0];
+        string semTipo = XMLGen.clearXMLFull(Campos.Replace("<TipoCampo>2</TipoCampo>", ""));
+        Assert.Equal("-2", XMLGen.getMF_Campos(semTipo, ref campos));
+        Assert.Single(campos);
+
+        campos = new MsgFmtCampos[0];
+        Assert.Equal("-3", XMLGen.getMF_Campos(XMLGen.clearXMLFull(Campos.Replace("<TamCampo>10</TamCampo>", "<TamCampo>510</TamCampo>")), ref campos));
+        Assert.Equal(2, campos.Length);
+    }
+}

@@ -45,25 +45,25 @@ namespace SqlServerStandIn
 
         public override int ExecuteNonQuery()
         {
-            Executa();
+            ExecutaLote();
             return afetadas;
         }
 
         public override object ExecuteScalar()
         {
-            DataTable t = Executa();
+            DataTable t = ExecutaLote();
             return t == null || t.Rows.Count == 0 ? null : t.Rows[0][0];
         }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            return (Executa() ?? new DataTable()).CreateDataReader();
+            return (ExecutaLote() ?? new DataTable()).CreateDataReader();
         }
 
         /// <summary>
         /// Runs the batch and returns its first result set, or null when it has none.
         /// </summary>
-        private DataTable Executa()
+        private DataTable ExecutaLote()
         {
             List<string> literais = new List<string>();
             string mascarado = TradutorTSql.Mascara(CommandText, literais);

@@ -13,6 +13,7 @@ namespace SqlServerStandIn
         private static readonly Regex Literal = new Regex("'(?:[^']|'')*'", Op);
         private static readonly Regex Marca = new Regex("\u0001(\\d+)\u0002", Op);
         private static readonly Regex DataDmy = new Regex(@"^(\d{1,2})/(\d{1,2})/(\d{4})(.*)$", Op);
+        private static readonly Regex Cabecalho = new Regex(@"\GSELECT\s+(DISTINCT\s+)?(TOP\s+(\d+)\s+)?", Op);
         private static readonly HashSet<string> Inicios = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "IF", "SET", "CREATE", "DROP" };
 
@@ -147,12 +148,13 @@ namespace SqlServerStandIn
                 char c = sql[fim];
                 if (c == '(') nivel++;
                 else if (c == ')') { if (nivel == 0) break; nivel--; }
-                else if (nivel == 0 && fimLista < 0 && fim > inicio + 6 && Regex.IsMatch(sql.Substring(fim), @"^FROM\b", Op) && !Palavra(sql[fim - 1]))
+                else if (nivel == 0 && fimLista < 0 && fim > inicio + 6 && !Palavra(sql[fim - 1])
+                    && string.Compare(sql, fim, "FROM", 0, 4, StringComparison.OrdinalIgnoreCase) == 0 && (fim + 4 == sql.Length || !Palavra(sql[fim + 4])))
                     fimLista = fim;
             }
             if (fimLista < 0) fimLista = fim;
 
-            Match cab = new Regex(@"\GSELECT\s+(DISTINCT\s+)?(TOP\s+(\d+)\s+)?", Op).Match(sql, inicio);
+            Match cab = Cabecalho.Match(sql, inicio);
             int inicioLista = cab.Index + cab.Length;
             string lista = sql.Substring(inicioLista, fimLista - inicioLista);
 

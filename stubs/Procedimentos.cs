@@ -176,7 +176,15 @@ namespace SqlServerStandIn
         private static string TabelaConf(ComandoSqlServer c, long opcao)
         {
             DataTable t = c.Consulta("SELECT TabelaConf FROM tOpcoesOperacao WHERE IdOpcao = @p0", opcao);
-            return t.Rows.Count == 0 ? null : "\"" + t.Rows[0][0].ToString().Replace("\"", "") + "\"";
+            return t.Rows.Count == 0 ? null : Identificador(t.Rows[0][0].ToString());
+        }
+
+        /// <summary>
+        /// A table name read from the tables, quoted to go into SQL as a name.
+        /// </summary>
+        private static string Identificador(string nome)
+        {
+            return "\"" + nome.Replace("\"", "") + "\"";
         }
 
         /// <summary>
@@ -196,7 +204,7 @@ namespace SqlServerStandIn
         /// </summary>
         private static DataTable spAssociaPerfil(ComandoSqlServer c, long idConfig, long idTerminal, string tabela)
         {
-            tabela = "\"" + tabela.Replace("\"", "") + "\"";
+            tabela = Identificador(tabela);
             c.Executa("INSERT INTO " + tabela + " (IdConfig, IdTerminal, IdSequencia, NomeConfig, FlagCentralRastSeg, FlagCentralSegRast) "
                 + "SELECT IdConfig, @p1, (SELECT max(IdSequencia) + 1 FROM " + tabela + "), NomeConfig, FlagCentralRastSeg, FlagCentralSegRast FROM " + tabela
                 + " WHERE IdTerminal = 0 AND IdSequencia = 0 AND IdConfig = @p0 LIMIT 1", idConfig, idTerminal);

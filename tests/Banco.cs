@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using UtilsRoot;
 using Xunit;
@@ -22,6 +23,19 @@ public static class Banco
     public static void Executa(string sql)
     {
         OSS.ExecClose(sql, "dbBase");
+    }
+
+    /// <summary>
+    /// The first row of a query, null when it has none.
+    /// </summary>
+    public static DataRow Linha(string sql)
+    {
+        using (OSS o = new OSS(sql, "dbBase"))
+        {
+            DataTable t = new DataTable();
+            t.Load(o.dr);
+            return t.Rows.Count == 0 ? null : t.Rows[0];
+        }
     }
 
     /// <summary>

@@ -8,12 +8,7 @@ public class ComandosTests
 {
     private static DataRow Comando(string idSequencia)
     {
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select * from tTelecomando where IdSequencia = " + idSequencia, "dbZalnoNo"))
-        {
-            DataTable t = new DataTable();
-            t.Load(o.dr);
-            return t.Rows[0];
-        }
+        return Banco.Linha("select * from tTelecomando where IdSequencia = " + idSequencia);
     }
 
     private static string IdSequencia(string resposta)
@@ -48,12 +43,10 @@ public class ComandosTests
 
         string id = IdSequencia(ws.AlterarIntervaloPosicao("cmd2", "s", "6002", 3, 600));
         Assert.Equal("23,1,3#A2,1,0#A3,3,600#D3,1,3#D4,3,600", Comando(id)["Tokens2"].ToString());
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select Intervalo_IP, Intervalo_DPlus from tcfgposicao where IdSequencia = " + id, "dbZalnoNo"))
-        {
-            Assert.True(o.dr.Read());
-            Assert.Equal("600", o.dr[0].ToString());
-            Assert.Equal("3", o.dr[1].ToString());
-        }
+        DataRow posicao = Banco.Linha("select Intervalo_IP, Intervalo_DPlus from tcfgposicao where IdSequencia = " + id);
+        Assert.NotNull(posicao);
+        Assert.Equal("600", posicao[0].ToString());
+        Assert.Equal("3", posicao[1].ToString());
 
         string fora = ws.AlterarIntervaloSateliteTemporario("cmd2", "s", "6002", 5, 45);
         Assert.Contains("<codmsg>-204</codmsg>", fora);
@@ -71,12 +64,10 @@ public class ComandosTests
         Assert.Equal("19", linha["CodMsg"].ToString());
         Assert.Equal("E4,1,0#26,10,OL, PTIO 1", linha["Tokens1"].ToString());
         Assert.Equal("24,1,1#25,2,42#29,1,0", linha["Tokens2"].ToString());
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select Texto, ConfLeitura from tMensagemEnv where IdSequencia = " + id, "dbZalnoNo"))
-        {
-            Assert.True(o.dr.Read());
-            Assert.Equal("Olá, pátio 1º", o.dr[0].ToString());
-            Assert.Equal("P", o.dr[1].ToString());
-        }
+        DataRow mensagem = Banco.Linha("select Texto, ConfLeitura from tMensagemEnv where IdSequencia = " + id);
+        Assert.NotNull(mensagem);
+        Assert.Equal("Olá, pátio 1º", mensagem[0].ToString());
+        Assert.Equal("P", mensagem[1].ToString());
     }
 
     [Fact]

@@ -55,12 +55,7 @@ public class EventosTests
         Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (7002, 5300)");
         IASWS ws = Banco.Servico("ctrl");
         string id = Regex.Match(ws.PedePosicaoAvulsa("ctrl", "s", "7002"), "<idSequencia>(\\d+)</idSequencia>").Groups[1].Value;
-        string idSeqMsg;
-        using (OSS o = new OSS("select IdSeqMsg from tTelecomando where IdSequencia = " + id, "dbZalnoNo"))
-        {
-            o.dr.Read();
-            idSeqMsg = o.dr[0].ToString();
-        }
+        string idSeqMsg = Banco.Linha("select IdSeqMsg from tTelecomando where IdSequencia = " + id)[0].ToString();
 
         Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (30001, 129, '#5,2,81#21,4,1B5A#27," + idSeqMsg.Length + "," + idSeqMsg + "#28,1,0#A4,2,12')");
         string r = ws.ObtemEventosCtrl("ctrl", "s", 30000);

@@ -8,11 +8,7 @@ public class MensagensTests
 {
     private static string Tokens(string idSequencia, string coluna)
     {
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select CodMsg, Tokens1, Tokens2 from tTelecomando where IdSequencia = " + idSequencia, "dbZalnoNo"))
-        {
-            o.dr.Read();
-            return o.dr[coluna].ToString();
-        }
+        return Banco.Linha("select CodMsg, Tokens1, Tokens2 from tTelecomando where IdSequencia = " + idSequencia)[coluna].ToString();
     }
 
     [Fact]
@@ -37,11 +33,9 @@ public class MensagensTests
         Assert.Equal("96", Tokens(id, "CodMsg"));
         Assert.Equal("E4,1,0#D5,3,320", Tokens(id, "Tokens1"));
         Assert.Equal("29,1,1#24,1,0#25,1,7", Tokens(id, "Tokens2"));
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select Texto from tMensagemEnv where IdSequencia = " + id, "dbZalnoNo"))
-        {
-            Assert.True(o.dr.Read());
-            Assert.Equal("LIGUE PARA A CENTRAL", o.dr[0].ToString());
-        }
+        System.Data.DataRow mensagem = Banco.Linha("select Texto from tMensagemEnv where IdSequencia = " + id);
+        Assert.NotNull(mensagem);
+        Assert.Equal("LIGUE PARA A CENTRAL", mensagem[0].ToString());
     }
 
     private const string Campos = "<MsgFmt><Macro><NroSeqMacro>501</NroSeqMacro><NomeMacro>Entrega</NomeMacro>"

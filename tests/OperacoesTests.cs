@@ -35,11 +35,7 @@ public class OperacoesTests
 
         Assert.Equal(" <IdTerminal> 8101 </IdTerminal> <IdPerfilConfiguracao>100</IdPerfilConfiguracao> <TipoConfiguracao>1</TipoConfiguracao> <StsAssociacao>0</StsAssociacao>", ws.Operacao_Associar_Perfil("op", "s", 8101, 100, 1));
         Assert.Equal(" <IdTerminal> 8101 </IdTerminal> <TipoConfiguracao>1</TipoConfiguracao> <StsTransmissao>0</StsTransmissao>", ws.Operacao_Transmitir_Perfil("op", "s", "8101", 1, 0));
-        using (UtilsRoot.OSS o = new UtilsRoot.OSS("select count(*) from tTelecomando where IdTerminal = 8101 and CodMsg = 26", "dbZalnoNo"))
-        {
-            o.dr.Read();
-            Assert.Equal("2", o.dr[0].ToString());
-        }
+        Assert.Equal("2", Banco.Linha("select count(*) from tTelecomando where IdTerminal = 8101 and CodMsg = 26")[0].ToString());
     }
 
     [Fact]

@@ -101,7 +101,7 @@ CREATE TABLE tCfgPerfil (IdConfig INTEGER, IdTerminal INTEGER, IdSequencia INTEG
     FlagCentralRastSeg TEXT, FlagCentralSegRast TEXT);
 CREATE TABLE tOperacao (IdOperacao INTEGER PRIMARY KEY, Nome TEXT);
 CREATE TABLE tItensOperacao (IdOperacao INTEGER, IdConfiguracao INTEGER, NomeConfiguracao TEXT,
-    IdOpcao INTEGER, NomeOpcaoConf TEXT);
+    IdOpcao INTEGER, NomeOpcaoConf TEXT, PRIMARY KEY (IdOperacao, IdConfiguracao)) WITHOUT ROWID;
 CREATE TABLE tTransOperacao (IdTransOperacao INTEGER PRIMARY KEY AUTOINCREMENT, IdTerminal INTEGER,
     IdOperacao INTEGER, NomeOperacao TEXT, IdUsuario INTEGER, DtTransmissao TEXT, Status INTEGER);
 CREATE TABLE tTransItensOperacao (IdTransOperacao INTEGER, IdConfiguracao INTEGER, IdOpcao INTEGER,

@@ -624,16 +624,24 @@ public class DBGen
     {
         string sRes = "";
         int iMsg = iMsgPreDef / 8;
-        int iSub = iMsgPreDef % 8;
+        // Como em getMPD_Lista: o sub-indice do id e' IdMsgSub - 1, precedido da instrucao (IdMsgSub 0)
+        int iSub = iMsgPreDef % 8 + 1;
+        string sSub = "";
 
-        string sQuery = string.Format("SELECT Mensagem FROM tMensagemPre_Dplus WHERE idmsg = {0} and idmsgsub={1}", iMsg, iSub);
+        string sQuery = string.Format("SELECT Mensagem, IdMsgSub FROM tMensagemPre_Dplus WHERE idmsg = {0} and idmsgsub in (0, {1}) ORDER BY idmsgsub", iMsg, iSub);
 
         OSS o = new OSS(sQuery, "dbZalnoNo");
         try
         {
-            if (o.dr.Read())
+            while (o.dr.Read())
             {
-                sRes = o.dr[0].ToString().Trim();
+                sSub = o.dr[1].ToString();
+                sRes = (sRes + " " + o.dr[0].ToString()).Trim();
+            }
+            // so' a instrucao, sem o sub-indice pedido: vale apenas para o id da mensagem sem respostas
+            if (sSub == "0" && iSub > 1)
+            {
+                sRes = "";
             }
         }
         finally

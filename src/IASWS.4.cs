@@ -106,20 +106,17 @@ public partial class IASWS : System.Web.Services.WebService{
                         iSeqMacro=0;
                         DBGen.INSERE_MF(aCampo.idMacro, 0, aCampo.sNomeMacro + "-" + patternID.ToString(),
                                 Int32.Parse(Terminal), patternID, 0, aCampo.idMacro, Int32.Parse(sTE), Int32.Parse(sTC));
+                        foreach (int rID in arrIDs)
+                        {
+                            ID++;
+                            DBGen.INSERE_MF_RI(aCampo.idMacro, rID, ID);
+                        }
                     }
                     // cria body da MF
                     iSeqMacro++;
                     DBGen.INSERE_MF_Campo(aCampo.idMacro, iSeqMacro, aCampo.idMacro, aCampo.sNome, aCampo.iTipo,
                                             aCampo.iTam, aCampo.iLin, aCampo.iCol, aCampo.iPosEd, aCampo.iObrig, 0, 0);
 
-
-                    foreach (int rID in arrIDs)
-                    {
-                       
-                        ID++;
-                        DBGen.INSERE_MF_RI(aCampo.idMacro, rID, ID);
-
-                    }
                 }
 
                 foreach (int rID in arrIDs)

@@ -36,6 +36,10 @@ public class MensagensTests
         System.Data.DataRow mensagem = Banco.Linha("select Texto from tMensagemEnv where IdSequencia = " + id);
         Assert.NotNull(mensagem);
         Assert.Equal("LIGUE PARA A CENTRAL", mensagem[0].ToString());
+
+        // The text recorded for an answer is the one listed for its id.
+        string r2 = Banco.Servico("mpd2").enviaMensagemPreDefinida("mpd2", "s", "329", "8", "1", "0", "<Veiculo><IdTerminal>8001</IdTerminal></Veiculo>");
+        Assert.Equal("CARGA OK? NAO", Banco.Linha("select Texto from tMensagemEnv where IdSequencia = " + Regex.Match(r2, "CMD_(\\d+)").Groups[1].Value)[0].ToString());
     }
 
     private const string Campos = "<MsgFmt><Macro><NroSeqMacro>501</NroSeqMacro><NomeMacro>Entrega</NomeMacro>"
@@ -53,6 +57,7 @@ public class MensagensTests
 
         string r = ws.configuraMensagemFormatada("mf", "s", "<Veiculo><IdTerminal>8002</IdTerminal></Veiculo>", "", "Entregas", "1", "2", "0", Campos);
         Assert.Matches("^<MsgFmt><StatusXMLVeic>0</StatusXMLVeic><StatusXMLMsg>0</StatusXMLMsg><Veiculo><idTerminal>8002</idTerminal><Status>CMD_\\d+</Status></Veiculo></MsgFmt>$", r);
+        Assert.Equal("1", Banco.Linha("select count(*) from tMacroVeic where idMacro = 501 and idTerminal = 8002")[0].ToString());
 
         string grupos = ws.ObtemGruposMensagensFormatadas("mf", "s");
         string idGrupo = Regex.Match(grupos, "<IdGrupo>(\\d+)</IdGrupo><NomeGrupo>Entregas</NomeGrupo>").Groups[1].Value;

@@ -18,6 +18,8 @@ public class OperacoesTests
         Cadastro();
         Banco.Executa("INSERT INTO tCfgPerfil (IdConfig, IdTerminal, IdSequencia, NomeConfig, FlagCentralRastSeg) VALUES (100, 0, 0, 'PERFIL PORTAS', 'S')");
         Banco.Executa("INSERT INTO tItensOperacao (IdOperacao, IdConfiguracao, NomeConfiguracao, IdOpcao, NomeOpcaoConf) VALUES (60, 100, 'PERFIL PORTAS', 1, 'ENTRADA')");
+        Banco.Executa("INSERT INTO tOperacao (IdOperacao, Nome) VALUES (61, 'DESCARGA'), (62, 'VISTORIA')");
+        Banco.Executa("INSERT INTO tItensOperacao (IdOperacao, IdConfiguracao, NomeConfiguracao, IdOpcao, NomeOpcaoConf) VALUES (61, 301, 'A', 1, 'ENTRADA'), (62, 302, 'B', 1, 'ENTRADA'), (61, 302, 'B', 1, 'ENTRADA'), (62, 305, 'C', 1, 'ENTRADA')");
         IASWS ws = Banco.Servico("op");
 
         Assert.Contains(" <PerfilConfiguracao> <IdPerfilConfiguracao> 100 </IdPerfilConfiguracao><NomePerfilConfiguracao> PERFIL PORTAS </NomePerfilConfiguracao><TipoConfiguracao> 1 </TipoConfiguracao> </PerfilConfiguracao> ",
@@ -25,6 +27,9 @@ public class OperacoesTests
         string operacoes = ws.Operacao_SolicitaListaOperacoes("op", "s");
         Assert.Contains("COLETA", operacoes);
         Assert.Contains("PERFIL PORTAS", operacoes);
+        // Each operation once with all its items, in whatever order the items were stored.
+        Assert.Matches("<IdOperacao> 61 </IdOperacao><NomeOperacao> DESCARGA </NomeOperacao> <Item><IdItem> 301 </IdItem>[^O]*<Item><IdItem> 302 </IdItem>[^O]*</Operacao>", operacoes);
+        Assert.Matches("<IdOperacao> 62 </IdOperacao><NomeOperacao> VISTORIA </NomeOperacao> <Item><IdItem> 302 </IdItem>[^O]*<Item><IdItem> 305 </IdItem>[^O]*</Operacao>", operacoes);
 
         Assert.Equal(" <IdOperacao> 60 </IdOperacao> <IdTerminal> 8101 </IdTerminal> <StsAssociacao> 0 </StsAssociacao>", ws.Operacao_Associar("op", "s", 8101, 60));
         Assert.Equal("Operação concluida.", ws.Operacao_Transmitir("op", "s", "8101"));

@@ -103,6 +103,7 @@ public class DBGen
         catch (Exception e)
         {
             WSLog.saveLOG("ExisteVeiculo Erro = " + e.Message);
+            sRet = cRetorno.MontaRetorno("203");
         }
         finally
         {
@@ -419,7 +420,7 @@ public class DBGen
         OSS o = null;
         OSS o2 = null;
 
-        double DESABILITAR_GPRS_TIMEOUT = int.Parse(System.Web.Configuration.WebConfigurationManager.AppSettings["TIMEOUT_DESABILITAR_GPRS_TELECMD"].ToString()) * 0.0006944333;
+        double DESABILITAR_GPRS_TIMEOUT = int.Parse(System.Web.Configuration.WebConfigurationManager.AppSettings["TIMEOUT_DESABILITAR_GPRS_TELECMD"].ToString());
 
 
         try
@@ -782,7 +783,7 @@ public class DBGen
         {
             while (o.dr.Read())
             {
-                sbRes.Append("<GrupoMensagemFormatada><IdGrupo>" + o.dr["idGrupo"].ToString() + "</IdGrupo><NomeGrupo>" + o.dr["Nome_Grupo"].ToString() + "</NomeGrupo></GrupoMensagemFormatada>");
+                sbRes.Append("<GrupoMensagemFormatada><IdGrupo>" + o.dr["idGrupo"].ToString() + "</IdGrupo><NomeGrupo>" + System.Security.SecurityElement.Escape(o.dr["Nome_Grupo"].ToString()) + "</NomeGrupo></GrupoMensagemFormatada>");
             }
             if (sbRes.ToString().Length > 0)
             {

@@ -132,7 +132,7 @@ public partial class IASWS : System.Web.Services.WebService
 
         int id_usuario, qtd_eventos, tempo;
         string QtdEventosCtrl;
-        OSS oss;
+        OSS oss = null;
         string sSql;
         int UltimoSequencialAux;
 
@@ -196,6 +196,8 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception erro)
         {
             WSLog.saveLOG("ObtemEventosImportacao Erro = " + erro.Message);
+            if (oss != null)
+                oss.Dispose();
             WSLog.GravaLog(1, "ERRO - UltimoSeqCtrlImport=" + UltimoSeqCtrlImport.ToString() + " Erro = " + erro.Message);
         }
 

@@ -552,6 +552,7 @@ public partial class IASWS : System.Web.Services.WebService{
         catch (Exception e)
         {
             WSLog.saveLOG("ObtemListaPerfilCercaAlvo Erro = " + e.Message);
+            ret = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -713,11 +714,14 @@ public partial class IASWS : System.Web.Services.WebService{
             !ObtemDadosEnvioTeleComando("5C", IdTerminal, ref IdTerminalInformacao, ref LegacySuportado))
             ret = "ERR_" + (LegacySuportado ? "308" : "301");
 
+        // A text longer than the macro's fixed length can't be sent.
+        if (ret.Length == 0 && sTexto.Length > TamMF)
+            ret = "ERR_" + XMLGen.ERROR_MAXSIZEEXCEED;
+
         if (ret.Length == 0)
         {
             // Pads the text with spaces to exactly TamMF characters. For example, "OK" with
-            // TamMF=5 becomes "OK   ". If the text is longer than TamMF, the negative count makes
-            // the String constructor throw.
+            // TamMF=5 becomes "OK   ".
             sTexto = sTexto + new String(' ', TamMF - sTexto.Length);
             // sConfRec and sIDMsg must also be numeric strings, or Int32.Parse throws here.
             ret = DBGen.INSERE_MF_Conteudo_Cmd(IdTerminal, sTexto, Int32.Parse(sConfRec), Int32.Parse(sIDMacro), OriCom, IdTerminalInformacao, idUsuarioMR, 0, Int32.Parse(sIDMsg));

@@ -29,6 +29,7 @@ public partial class IASWS : System.Web.Services.WebService{
         catch (Exception e)
         {
             WSLog.saveLOG("obterPontosRota Erro = " + e.Message);
+            throw;
         }
         finally
         {
@@ -323,7 +324,7 @@ public partial class IASWS : System.Web.Services.WebService{
         StatusBatSolar = -1;
         tecnologia = 0;
         tipocom = 0;
-        ObtemDetalhesRastreador(pIdTerminal, ref tecnologia, tipocom, ref Versao, CmdGPRS, StatusBatSolar);
+        ObtemDetalhesRastreador(pIdTerminal, ref tecnologia, ref tipocom, ref Versao, ref CmdGPRS, ref StatusBatSolar);
 
         bool v_CmdsAceitosIridium = DBGen.PermitidoEnviarViaDPlus(NewCodMsg) ||
                                     (IsSateliteIridiumMsgLivre(tipocom, Versao) && (NewCodMsg.Equals("13") || NewCodMsg.Equals("6B"))) ||
@@ -354,7 +355,7 @@ public partial class IASWS : System.Web.Services.WebService{
         return retorno;
     }
 
-    public void ObtemDetalhesRastreador(int IdTerminal, ref int TipoComunicacao, int Rastreador, ref string Versao, int Tecnologia, int StatusBatSolar)
+    public void ObtemDetalhesRastreador(int IdTerminal, ref int TipoComunicacao, ref int Rastreador, ref string Versao, ref int Tecnologia, ref int StatusBatSolar)
     {
         string sQuery = "";
         OSS ossConn = null;
@@ -377,7 +378,8 @@ public partial class IASWS : System.Web.Services.WebService{
         }
         finally
         {
-            ossConn.Dispose();
+            if (ossConn != null)
+                ossConn.Dispose();
         }
 
 
@@ -408,7 +410,8 @@ public partial class IASWS : System.Web.Services.WebService{
             }
             finally
             {
-                ossConnBat.Dispose();
+                if (ossConnBat != null)
+                    ossConnBat.Dispose();
             }
         }
     }
@@ -467,6 +470,12 @@ public partial class IASWS : System.Web.Services.WebService{
 
         WSLog.GravaLog(2, "Inicio");
         WSLog.saveLOG("ImportarCerca Inicio  XML=" + XML);
+
+        if (VerificaUsuario(Usuario, Senha) == -1)
+        {
+            return cRetorno.MontaRetorno("-200");
+        }
+
         string sQuery = "execute spImportarCerca '" + (XML ?? "").Replace("'", "''") + "'";
         WSLog.saveLOG("ImportarCerca comando=" + sQuery);
 
@@ -508,6 +517,12 @@ public partial class IASWS : System.Web.Services.WebService{
 
         WSLog.GravaLog(2, "Inicio");
         WSLog.saveLOG("ImportarAlvo Inicio  XML=" + XML);
+
+        if (VerificaUsuario(Usuario, Senha) == -1)
+        {
+            return cRetorno.MontaRetorno("-200");
+        }
+
         string sQuery = "execute spImportarAlvo '" + (XML ?? "").Replace("'", "''") + "'";
         WSLog.saveLOG("ImportarAlvo comando=" + sQuery);
 
@@ -549,6 +564,12 @@ public partial class IASWS : System.Web.Services.WebService{
 
         WSLog.GravaLog(2, "Inicio");
         WSLog.saveLOG("ImportarRota Inicio  XML=" + XML);
+
+        if (VerificaUsuario(Usuario, Senha) == -1)
+        {
+            return cRetorno.MontaRetorno("-200");
+        }
+
         string sQuery = "execute spImportarRota '" + (XML ?? "").Replace("'", "''") + "'";
         WSLog.saveLOG("ImportarAlvo comando=" + sQuery);
 
@@ -640,7 +661,7 @@ public partial class IASWS : System.Web.Services.WebService{
                     if (Opcao < 16)
                     {
                         string sQueryItem = "EXEC  spOpcoesOperacao " + Opcao.ToString();
-                        OSS ossConnItem = new OSS(sQueryItem, "dbZalnono");
+                        using (OSS ossConnItem = new OSS(sQueryItem, "dbZalnono"))
                         while (ossConnItem.dr.Read() && Opcao < 16)
                         {
                             sRetorno += " <PerfilConfiguracao> <IdPerfilConfiguracao> " +
@@ -650,7 +671,6 @@ public partial class IASWS : System.Web.Services.WebService{
                                         " </NomePerfilConfiguracao><TipoConfiguracao> " +
                                         Opcao + " </TipoConfiguracao> </PerfilConfiguracao> ";
                         }
-                        ossConnItem.Dispose();
                     }
                 }
                 ossConn.Dispose();
@@ -848,9 +868,10 @@ public partial class IASWS : System.Web.Services.WebService{
                                             ossConn.dr["IdOpcao"].ToString(), 
                                             ossConn.dr["NomeOpcaoConf"].ToString(), 
                                             idVeiculo);
+                        idTransOp += ", " + ossConn.dr["IdTransOperacao"].ToString();
                     }
 
-                    OSS.ExecClose("update tTransOperacao set DtTransmissao = getDate(), Status = 1 where IdTransOperacao = " + idTransOp,"dbZalnono");
+                    OSS.ExecClose("update tTransOperacao set DtTransmissao = getDate(), Status = 1 where IdTransOperacao in (" + idTransOp + ")","dbZalnono");
                     sRetorno = "Operação concluida.";
 
                 }
@@ -863,6 +884,7 @@ public partial class IASWS : System.Web.Services.WebService{
             catch (Exception e)
             {
                 WSLog.saveLOG("Operacao_Transmitir Erro = " + e.Message);
+                sRetorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
             }
             finally
             {

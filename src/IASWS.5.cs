@@ -123,7 +123,7 @@ public partial class IASWS : WebService
                           sQry += "           T1.IdOpcao = T2.IdOpcao and";
                           // IdTransOperacao and IdOperacao come straight from the previous row and
                           // are added unquoted. An empty value from a NULL column would make this
-                          // query fail, and the error is only logged.
+                          // query fail, and the reply is then the database error code.
                           sQry += "           T1.IdTransOperacao = " + IdTransOperacao;
                           sQry += "       left join tTelecomando as TC on";
                           sQry += "           TC.IdSequencia = T1.IdSequencia";
@@ -154,6 +154,7 @@ public partial class IASWS : WebService
                         catch (System.Exception e)
                         {
                             WSLog.saveLOG("Operacao_Solicitar_Status Erro 2 = " + e.Message);
+                            strRetorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
                         }
                     }
 
@@ -167,6 +168,7 @@ public partial class IASWS : WebService
             catch (System.Exception e)
             {
                 WSLog.saveLOG("Operacao_Solicitar_Status Erro = " + e.Message);
+                strRetorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
             }
         }
 
@@ -334,9 +336,8 @@ public partial class IASWS : WebService
                     TabelaConf = objOSS.dr["TabelaConf"].ToString();
                     FlagCentralRastSeg = objOSS.dr["FlagCentralRastSeg"].ToString();
                     // CodMsgHex is stored as hex text and parsed here, so "1A" becomes 26. An
-                    // unparsable value throws into the catch below, but TabelaConf and
-                    // FlagCentralRastSeg have already been assigned by then and the method carries
-                    // on with CodMsgHex still 0.
+                    // unparsable value throws into the catch below, which clears TabelaConf so
+                    // that the type is reported as unknown.
                     CodMsgHex = Int32.Parse(objOSS.dr["CodMsgHex"].ToString(), System.Globalization.NumberStyles.HexNumber);
                 }
                 objOSS.Dispose();
@@ -344,6 +345,7 @@ public partial class IASWS : WebService
             catch (System.Exception e)
             {
                 WSLog.saveLOG("Operacao_Associar_Perfil Erro 2 = " + e.Message);
+                TabelaConf = "";
             }
         }
 
@@ -491,8 +493,7 @@ public partial class IASWS : WebService
                     TabelaConf = objOSS.dr["TabelaConf"].ToString();
                     FlagCentralRastSeg = objOSS.dr["FlagCentralRastSeg"].ToString();
                     // The parsed value is discarded; the call only makes a non-hex CodMsgHex throw
-                    // into the catch. Because TabelaConf was assigned first, the transmit still
-                    // goes ahead after that throw.
+                    // into the catch, which clears TabelaConf so that nothing is transmitted.
                     Int32.Parse(objOSS.dr["CodMsgHex"].ToString(), System.Globalization.NumberStyles.HexNumber);
                 }
                 objOSS.Dispose();
@@ -500,6 +501,7 @@ public partial class IASWS : WebService
             catch (System.Exception e)
             {
                 WSLog.saveLOG("Operacao_Transmitir_Perfil Erro 2 = " + e.Message);
+                TabelaConf = "";
             }
         }
 

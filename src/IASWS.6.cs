@@ -374,7 +374,7 @@ using System.Security.Policy;
                 {
                     xmlRet = xmlRet + " <Item>"
                       + "<IdFuncProg>" + oss.dr["IdFuncProg"].ToString() + "</IdFuncProg>"
-                      + "<DescricaoFuncProg>" + oss.dr["DescricaoFuncProg"].ToString() + "</DescricaoFuncProg>" +
+                      + "<DescricaoFuncProg>" + System.Security.SecurityElement.Escape(oss.dr["DescricaoFuncProg"].ToString()) + "</DescricaoFuncProg>" +
                     "</Item>";
                 }
                 xmlRet = xmlRet + "</Transicoes> ";
@@ -382,6 +382,7 @@ using System.Security.Policy;
             catch (Exception ex)
             {
                 WSLog.saveLOG("ComandoPersonalizado_ListaPorVeiculo Erro = " + ex.Message);
+                xmlRet = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
             }
             finally
             {

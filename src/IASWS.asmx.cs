@@ -75,9 +75,9 @@ public partial class IASWS : System.Web.Services.WebService
             sRetOrigem = "ERR_" + XMLGen.ERROR_INVALIDIDMSGREC;
         }
 
-        // The receipt-confirmation flag must be exactly "1" or "0". sConfLeit is not checked here,
-        // but it is later passed through int.Parse when the receipt row is written.
-        if (sRetOrigem.Length == 0 && !sConfRec.Equals("1") && !sConfRec.Equals("0"))
+        // The receipt and read confirmation flags must each be exactly "1" or "0": both are
+        // later passed through int.Parse when the receipt row is written.
+        if (sRetOrigem.Length == 0 && ((sConfRec != "1" && sConfRec != "0") || (sConfLeit != "1" && sConfLeit != "0")))
         {
             sRetOrigem = "ERR_" + XMLGen.ERROR_INVALIDIDFLGREC;
         }
@@ -201,8 +201,8 @@ public partial class IASWS : System.Web.Services.WebService
         string sSQLq = string.Format("select top 1000 Nome from dbModRas..tGrupoCerca where IDGrupoCerca > 0 order by Nome");
         UtilsRoot.WSLog.saveLOG(sSQLq);
         UtilsRoot.OSS oSS = new UtilsRoot.OSS(sSQLq, "dbZalnono");
-        // If reading fails partway, the exception is only logged, and whatever XML was built so
-        // far is returned, possibly without its closing tag.
+        // If reading fails partway, the exception is logged and the reply is the database error
+        // code in place of a partial list.
         try
         {
             Retorno += "<GrupoCerca>";
@@ -216,6 +216,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarGrupoCercas Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -316,6 +317,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarCercas Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -358,8 +360,8 @@ public partial class IASWS : System.Web.Services.WebService
         }
 
         string Retorno = "";
-        // If the transmission throws, the error is only logged, and the caller gets an empty
-        // string.
+        // If the transmission throws, the error is logged and the caller gets the database error
+        // code.
         try
         {
             // iCmdAutomatico is always 0 here, which marks the send as made from this service
@@ -369,6 +371,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception Erro)
         {
             UtilsRoot.WSLog.saveLOG("transmitirCerca Erro = " + Erro.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
 
         UtilsRoot.WSLog.saveLOG("transmitirCerca fim  retorno=" + Retorno);
@@ -413,6 +416,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception Erro)
         {
             UtilsRoot.WSLog.saveLOG("transmitirAlvo Erro = " + Erro.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
 
         UtilsRoot.WSLog.saveLOG("transmitirAlvo fim  retorno=" + Retorno);
@@ -455,6 +459,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception Erro)
         {
             UtilsRoot.WSLog.saveLOG("transmitirRota Erro = " + Erro.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
 
         UtilsRoot.WSLog.saveLOG("transmitirRota fim  retorno=" + Retorno);
@@ -498,6 +503,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarGrupoAlvos Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -581,6 +587,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarAlvos Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -627,6 +634,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarGrupoRotas Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {
@@ -681,8 +689,8 @@ public partial class IASWS : System.Web.Services.WebService
                 Retorno += string.Format("<Tolerancia>{0}</Tolerancia>", oSS.dr["Tolerancia"].ToString());
                 // A separate query fetches each route's points while this reader is still open, so
                 // the work grows with the number of routes, up to 1000. IdRota must parse as an
-                // int. If it does not, the exception ends the loop and the partial XML is
-                // returned.
+                // int. If it does not, or the points can't be read, the exception ends the loop
+                // and the database error code is returned.
                 Retorno += obterPontosRota(int.Parse(oSS.dr["IdRota"].ToString()));
                 Retorno += "</Rota>";
             }
@@ -692,6 +700,7 @@ public partial class IASWS : System.Web.Services.WebService
         catch (Exception ex)
         {
             UtilsRoot.WSLog.saveLOG("listarRotas Erro = " + ex.Message);
+            Retorno = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
         finally
         {

@@ -243,7 +243,7 @@ public partial class IASWS : System.Web.Services.WebService
 
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition (nolock) where NumSeq > " + UltimoSequencial.ToString() + " and CodMsg in (" + TELEEVT + ")  order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd); 
-                    OSS xOSSAux = new OSS(sqlCmd, "dbBase");
+                    using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
                     while (xOSSAux.dr.Read() && ValAux2 != false)
                     {
 
@@ -251,7 +251,6 @@ public partial class IASWS : System.Web.Services.WebService
                         qtdEventos++;
                     }
 
-                    xOSSAux.Dispose();
 
 
                 }
@@ -302,14 +301,13 @@ public partial class IASWS : System.Web.Services.WebService
 
                 string sqlCmd = string.Format("select top " + QtdEventosCtrl + " NumSeq, Post from tEvtPostCtrlIASWS01 where NumSeq > " + UltimoSeqCtrlImport.ToString() + " order by NumSeq");
                 UtilsRoot.WSLog.saveLOG(sqlCmd); 
-                OSS xOSSAux = new OSS(sqlCmd, "dbBase");
+                using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
                 while (xOSSAux.dr.Read())
                 {
                     Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEventoCtrlImport(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString());
                     qtdEventosImport++;
                 }
 
-                xOSSAux.Dispose();
 
             }
 
@@ -400,14 +398,13 @@ public partial class IASWS : System.Web.Services.WebService
 
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition (nolock) where NumSeq > " + UltimoSequencial.ToString() + " order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd);
-                    OSS xOSSAux = new OSS(sqlCmd, "dbBase");
+                    using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
                     while (xOSSAux.dr.Read() && ValAux2 != false)
                     {
                         Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao);
                         qtdEventos++;
                     }
 
-                    xOSSAux.Dispose();
                 }
             }
 
@@ -501,14 +498,13 @@ public partial class IASWS : System.Web.Services.WebService
 
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition  (nolock) where NumSeq > " + UltimoSequencial.ToString() + " and CodMsg in (" + TELEEVT + ")  order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd); 
-                    OSS xOSSAux = new OSS(sqlCmd, "dbBase");
+                    using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
                     while (xOSSAux.dr.Read() && ValAux2 != false)
                     {
                         Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao);
                         qtdEventos++;
                     }
 
-                    xOSSAux.Dispose();
                 }
             }
 
@@ -542,6 +538,7 @@ public partial class IASWS : System.Web.Services.WebService
         {
             Formato = 1;
         }
+        int UltimoLido = UltimoSequencial;
         do
         {
             Itens = 0;
@@ -563,18 +560,18 @@ public partial class IASWS : System.Web.Services.WebService
 
 
             UtilsRoot.WSLog.saveLOG(sqlCmd);  
-            OSS xOSSAux = new OSS(sqlCmd, "dbBase");
+            using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
             while (xOSSAux.dr.Read() && ValAux2 != false)
             {
                 Ret += UtilsRoot.CProcessaEvento.PackXMLTeleEventoCtrl(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao, ref Itens, Formato);
                 qtdEventosProcessados++;
+                UltimoLido = Int32.Parse(xOSSAux.dr["NumSeq"].ToString());
             }
 
-            xOSSAux.Dispose();
 
             if (Itens == TotalItens)
             {
-                UltimoSequencial = UltimoSequencial + Itens;
+                UltimoSequencial = UltimoLido;
             }
 
         } while (Itens == TotalItens);

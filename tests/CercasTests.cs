@@ -65,5 +65,6 @@ public class CercasTests
     public void ImportacaoIlegivelResponde203()
     {
         Assert.Contains("<codmsg>203</codmsg>", Banco.Servico("importa2").ImportarCerca("importa2", "s", "<GrupoCerca><Cerca>"));
+        Assert.Contains("<codmsg>-200</codmsg>", Banco.Servico("importa3").ImportarRota("importa3", "errada", "<GrupoRota><NomeGrupo>RECUSADAS</NomeGrupo></GrupoRota>"));
     }
 }

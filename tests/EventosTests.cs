@@ -57,11 +57,61 @@ public class EventosTests
         string id = Regex.Match(ws.PedePosicaoAvulsa("ctrl", "s", "7002"), "<idSequencia>(\\d+)</idSequencia>").Groups[1].Value;
         string idSeqMsg = Banco.Linha("select IdSeqMsg from tTelecomando where IdSequencia = " + id)[0].ToString();
 
-        Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (30001, 129, '#5,2,81#21,4,1B5A#27," + idSeqMsg.Length + "," + idSeqMsg + "#28,1,0#A4,2,12')");
+        Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (30001, 129, '#05,2,81#21,4,1B5A#27," + idSeqMsg.Length + "," + idSeqMsg + "#28,1,0#A4,2,12')");
         string r = ws.ObtemEventosCtrl("ctrl", "s", 30000);
 
         Assert.Contains("<TeleEvento> <NumeroSequenciaCtrl>30001</NumeroSequenciaCtrl>", r);
         Assert.Equal("<teleevento><codmsg>0</codmsg><msgerro></msgerro><status>0</status><tentativas>12</tentativas></teleevento>", ws.ObtemStatusComando("ctrl", "s", long.Parse(id)));
+    }
+
+    [Fact]
+    public void PaginaDeErrosComLacunasNaoRelida()
+    {
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (7004, 5300)");
+        string id = Regex.Match(Banco.Servico("pagina").PedePosicaoAvulsa("pagina", "s", "7004"), "<idSequencia>(\\d+)</idSequencia>").Groups[1].Value;
+        string idSeqMsg = Banco.Linha("select IdSeqMsg from tTelecomando where IdSequencia = " + id)[0].ToString();
+
+        // A full page (QtdEventosCtrl is 3) of posts that can't be decoded, with gaps in NumSeq:
+        // a call progress whose last token is unreadable, then two binary posts.
+        Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (31010, 140, '#05,2,8C#27," + idSeqMsg.Length + "," + idSeqMsg + "#A4,1,3#ZZ,1,1')");
+        Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (31020, 1, '02AB')");
+        Banco.Executa("INSERT INTO tEvtPostPartitionCtrl (NumSeq, CodMsg, Post) VALUES (31030, 1, '02CD')");
+        Assert.Equal("", Banco.Servico("pagina2").ObtemEventosCtrl("pagina2", "s", 31000));
+        // The next page starts after 31030: the call progress was counted once.
+        Assert.Equal("1", Banco.Linha("select Tentativas from tTelecomando where IdSequencia = " + id)[0].ToString());
+    }
+
+    [Fact]
+    public void CidadesRecarregadasAposFalha()
+    {
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador) VALUES (7008, 5300)");
+        Banco.Executa("INSERT INTO tcidades (latitude, longitude, cidade, regiao) VALUES (-10.1, -48.3, 'Palmas', 'TO')");
+        Banco.Executa("INSERT INTO tcidades (latitude, longitude, cidade, regiao) VALUES (NULL, -48.0, 'Sem posicao', 'TO')");
+        PointCalculations.Carregado = 0;
+        PointCalculations.pTreeCidades = new KDTree.KDTree<PointF>(2);
+        const string posicao = "#5,1,1#21,4,1B60#4,1,1#2E,13,010 06 00 0 S#2F,13,048 18 00 0 O#30,1,0";
+
+        // The row without latitude fails the load: no city then, but the load is tried again.
+        Assert.Contains(" <Cidade>  </Cidade>  <UF>  </UF> ", Decodifica(posicao));
+        Banco.Executa("DELETE FROM tcidades WHERE latitude IS NULL");
+        Assert.Contains(" <Cidade> PALMAS </Cidade>  <UF> TO </UF> ", Decodifica(posicao));
+    }
+
+    [Fact]
+    public void ComplementosPersonalizadoELogistico()
+    {
+        Banco.Executa("INSERT INTO tDef_Modulo_Porta (Modulo, Porta, Descricao, TipoCompilador) VALUES (9, 1, 'real64', 9)");
+        Banco.Executa("INSERT INTO tDef_Modulo_Porta (Modulo, Porta, Descricao, TipoCompilador) VALUES (9, 2, 'hora', 12)");
+        Banco.Executa("INSERT INTO tDef_Modulo_Porta (Modulo, Porta, Descricao, TipoCompilador) VALUES (9, 3, 'byte', 1)");
+        Banco.Executa("INSERT INTO tDef_Variavel (Modulo, Porta, TipoLogico, Identificador) VALUES (9, 1, 0, 'PESO')");
+        Banco.Executa("INSERT INTO tDef_Variavel (Modulo, Porta, TipoLogico, Identificador) VALUES (9, 2, 0, 'HORA')");
+        Banco.Executa("INSERT INTO tDef_Variavel (Modulo, Porta, TipoLogico, Identificador) VALUES (9, 3, 0, 'NIVEL')");
+        Banco.Executa("INSERT INTO tEventoPersonalizado (IdEvento, Sistema, Descricao, Tipo, Modulo1_Porta1, Modulo2_Porta2, Modulo3_Porta3) VALUES (7, 1, 'PESAGEM', 2, 589825, 589826, 589827)");
+
+        // 1.5 as a 64-bit real, 50400 s (14 h), then one byte, 42.
+        Assert.Contains("<PESO> 1.5 </PESO><HORA> 14 </HORA><NIVEL> 42 </NIVEL>", Decodifica("#05,2,68#EB,1,7#F0,1,1#3A,26,3FF80000000000000000C4E02A"));
+        // Code 149: the exit sequence is the byte before the arrival one.
+        Assert.Contains("<SequenciaChegada> 5 </SequenciaChegada> <SequenciaSaida> 10 </SequenciaSaida>", Decodifica("#05,2,95#3A,8,00000A85"));
     }
 
     [Fact]

@@ -40,6 +40,19 @@ public class MensagensTests
         // The text recorded for an answer is the one listed for its id.
         string r2 = Banco.Servico("mpd2").enviaMensagemPreDefinida("mpd2", "s", "329", "8", "1", "0", "<Veiculo><IdTerminal>8001</IdTerminal></Veiculo>");
         Assert.Equal("CARGA OK? NAO", Banco.Linha("select Texto from tMensagemEnv where IdSequencia = " + Regex.Match(r2, "CMD_(\\d+)").Groups[1].Value)[0].ToString());
+
+        // A read-confirmation flag other than 1 or 0 is refused before anything is queued.
+        Assert.Equal("<MsgPreDef><StatusXMLVeic>0</StatusXMLVeic><StatusCmd>ERR_-9</StatusCmd></MsgPreDef>",
+            Banco.Servico("mpd3").enviaMensagemPreDefinida("mpd3", "s", "320", "9", "1", "", "<Veiculo><IdTerminal>8001</IdTerminal></Veiculo>"));
+        Assert.Equal("2", Banco.Linha("select count(*) from tTelecomando where IdTerminal = 8001")[0].ToString());
+
+        // A satellite tracker (communication type 6) whose GPRS connection is 10 minutes old,
+        // under the 30-minute TIMEOUT_DESABILITAR_GPRS_TELECMD, still takes the message.
+        Banco.Executa("INSERT INTO tVeiculo (IdTerminal, Rastreador, TipoComunicacao) VALUES (8004, 5300, 6)");
+        Banco.Executa("INSERT INTO tTeleEvento (IdSequencia, IdTerminal, CodMsg, Evento, TecnologiaEvento, DataHoraRec) VALUES (98004, 8004, 1, 1, 2, strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime', '-10 minutes'))");
+        Banco.Executa("INSERT INTO tGridVeiculos (IdTerminal, idseq_lastcnx) VALUES (8004, 98004)");
+        Assert.Matches("<idTerminal>8004</idTerminal><Status>CMD_\\d+</Status>",
+            Banco.Servico("mpd4").enviaMensagemPreDefinida("mpd4", "s", "320", "10", "1", "0", "<Veiculo><IdTerminal>8004</IdTerminal></Veiculo>"));
     }
 
     private const string Campos = "<MsgFmt><Macro><NroSeqMacro>501</NroSeqMacro><NomeMacro>Entrega</NomeMacro>"
@@ -76,6 +89,8 @@ public class MensagensTests
         string id = Regex.Match(envio, "^CMD_(\\d+)$").Groups[1].Value;
         Assert.Equal("106", Tokens(id, "CodMsg"));
         Assert.Equal("NF123".PadRight(35), Tokens(id, "Tokens2"));
+        // A text longer than the macro's 35 characters is refused.
+        Assert.Equal("ERR_-3", Banco.Servico("mf2").enviaMensagemFormatada("mf2", "s", "8003", "501", new string('X', 36), "1", "10"));
     }
 
     [Fact]

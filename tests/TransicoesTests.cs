@@ -19,7 +19,7 @@ public class TransicoesTests
     public void TabelaEnviadaListadaEComandoPersonalizado()
     {
         Cadastro();
-        Banco.Executa("INSERT INTO tCfgItemTransicao (IdSequencia, IdModTransicao, Classe, IdFuncProg, DescricaoFuncProg) VALUES (0, 301, 10, 55, 'ABRE PORTA')");
+        Banco.Executa("INSERT INTO tCfgItemTransicao (IdSequencia, IdModTransicao, Classe, IdFuncProg, DescricaoFuncProg) VALUES (0, 301, 10, 55, 'ABRE PORTA & BAU')");
         IASWS ws = Banco.Servico("trans");
 
         string tabelas = ws.Transicoes_SolicitaListaTabelas("trans", "s");
@@ -37,7 +37,7 @@ public class TransicoesTests
         // The center marks the commands sent and the vehicle reports them processed.
         Banco.Executa("UPDATE tTelecomando SET StatusEnvio = 0 WHERE IdTerminal = 8201");
         Banco.Executa("UPDATE tOpRemota SET DiagnosticoOpRemota = 0 WHERE IdSequencia IN (SELECT IdSequencia FROM tTelecomando WHERE IdTerminal = 8201)");
-        Assert.Equal(" <Transicoes>  <Item><IdFuncProg>55</IdFuncProg><DescricaoFuncProg>ABRE PORTA</DescricaoFuncProg></Item> <Item><IdFuncProg>77</IdFuncProg><DescricaoFuncProg>TRAVA BAU</DescricaoFuncProg></Item></Transicoes> ",
+        Assert.Equal(" <Transicoes>  <Item><IdFuncProg>55</IdFuncProg><DescricaoFuncProg>ABRE PORTA &amp; BAU</DescricaoFuncProg></Item> <Item><IdFuncProg>77</IdFuncProg><DescricaoFuncProg>TRAVA BAU</DescricaoFuncProg></Item></Transicoes> ",
             Banco.Servico("trans2").ComandoPersonalizado_ListaPorVeiculo("trans2", "s", "8201"));
     }
 

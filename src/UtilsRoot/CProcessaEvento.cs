@@ -63,6 +63,7 @@ namespace UtilsRoot {
 			Buffer[0] = ((System.Byte)(Hex2Int(strHex.Substring(6, 2))));
 			System.Runtime.InteropServices.Marshal.Copy(Buffer, 0, baseIntPtr, 4);
 			System.Runtime.InteropServices.Marshal.Copy(baseIntPtr, single, 0, 1);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(baseIntPtr);
 			return single[0];
 		}
 		
@@ -86,6 +87,7 @@ namespace UtilsRoot {
 			Buffer[0] = ((System.Byte)(Hex2Int(strHex.Substring(14, 2))));
 			System.Runtime.InteropServices.Marshal.Copy(Buffer, 0, baseIntPtr, 8);
 			System.Runtime.InteropServices.Marshal.Copy(baseIntPtr, doble, 0, 1);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(baseIntPtr);
 			return doble[0];
 		}
 		
@@ -610,13 +612,14 @@ namespace UtilsRoot {
 		}
 		
 		/// <summary>
-		/// Same mapping as NormatizaTexto2, except that '&lt;' and '&gt;' pass through unchanged.
+		/// Same mapping as NormatizaTexto2, except that '&amp;', '&lt;' and '&gt;' pass through
+		/// unchanged: the text comes already escaped.
 		/// </summary>
 		static private string NormatizaTexto(string sText) {
 			string TEXTO2 = "";
 			int i;
-			const string ASC2 = "&ÁÀÃÂÄáàãâäÉÈÊËéèêëÍÌÎÏíìîïÓÕÒÔÖóòõôöÚÙÛÜúùûüÇçÑñ¹²³£¢¬§ªº°~^´`¨'";
-			const string ASC1 = "eAAAAAaaaaaEEEEeeeeIIIIiiiiOOOOOoooooUUUUuuuuCcNn                 ";
+			const string ASC2 = "ÁÀÃÂÄáàãâäÉÈÊËéèêëÍÌÎÏíìîïÓÕÒÔÖóòõôöÚÙÛÜúùûüÇçÑñ¹²³£¢¬§ªº°~^´`¨'";
+			const string ASC1 = "AAAAAaaaaaEEEEeeeeIIIIiiiiOOOOOoooooUUUUuuuuCcNn                 ";
 			int m;
 			for(i = 0; i < sText.Length; i++) {
             	m = ASC2.IndexOf(sText[i]);
@@ -1050,7 +1053,7 @@ namespace UtilsRoot {
 			
 			double fResulthora = 0;
 			fResulthora = idateprocess / 3600.0;
-			DateTime hour = new DateTime((System.Int64) ((int)fResulthora));
+			DateTime hour = new DateTime((System.Int64) (fResulthora * TimeSpan.TicksPerHour));
 			return hour.Hour.ToString();
 		}
 		
@@ -1148,8 +1151,8 @@ namespace UtilsRoot {
 		
 			try { 
 				
-				string resultado = vcomplementoevt.Substring(0, 8);
-				vcomplementoevt = vcomplementoevt.Remove(0, 8);
+				string resultado = vcomplementoevt.Substring(0, 16);
+				vcomplementoevt = vcomplementoevt.Remove(0, 16);
 				Hex = HexToDouble(resultado);
 			}
 			catch(Exception exc) {
@@ -1213,9 +1216,9 @@ namespace UtilsRoot {
 			catch(Exception exc) {
 				WSLog.saveLOG("ProcessaComplementoINTEIRO16 " + vcomplementoevt + "  Erro = " + exc.Message);
 			}	
-			// Two's complement for 16 bits. Example: "FFFF" = 65535 becomes -1, while "8000" stays
-			// 32768.
-			if(resultado > 32768)
+			// Two's complement for 16 bits. Example: "FFFF" = 65535 becomes -1, and "8000" becomes
+			// -32768.
+			if(resultado >= 32768)
 				resultado = resultado - 65536;
 			
 			return resultado.ToString();			
@@ -1263,8 +1266,8 @@ namespace UtilsRoot {
 			catch(Exception exc) {
 				WSLog.saveLOG("ProcessaComplementoBYTE " + vcomplementoevt + "  Erro = " + exc.Message);
 			}	
-			// Two's complement for 8 bits. Example: "FF" = 255 becomes -1, while "80" stays 128.
-			if(resultado > 128)
+			// Two's complement for 8 bits. Example: "FF" = 255 becomes -1, and "80" becomes -128.
+			if(resultado >= 128)
 				resultado = resultado - 256;
 			
 			return resultado.ToString();			
@@ -1745,7 +1748,7 @@ namespace UtilsRoot {
 
 							if(CodMsg == 149) {
 								i = Hex2Int(process.Substring((iif((process.TrimEnd().Length == 8), 4, 12)) , 2));
-								SequenciaSaida = StrToInt(i.ToString().Substring(0,8));
+								SequenciaSaida = i;
 								resultado = resultado + " <SequenciaSaida> " + SequenciaSaida.ToString() + " </SequenciaSaida>";
 							}
 						}
@@ -2203,7 +2206,7 @@ namespace UtilsRoot {
 		string resultado3 = "";
 
 		string aux;
-		aux = GetToken(strPost, "5");	// CodMsg
+		aux = GetToken(strPost, "05");	// CodMsg
 		if(aux != "") {
 			iHex = Hex2Int(aux);
 		} else {

@@ -663,7 +663,7 @@ public class XMLGen {
                 catch {
                 }
 
-                if (sRetorno.Length == 0) {
+                if (sRetorno.Length == 0 && xNode.Name.Equals(KEY_IdTerminal)) {
                     int IDT = 0;
                     if (DBGen.ExisteVeiculo(sIDT, ref IDT)) {
                         int iArrPos = iArr.Length;

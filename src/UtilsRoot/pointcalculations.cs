@@ -25,16 +25,18 @@ namespace UtilsRoot
                 return;
             }
 
-            // The flag is set before the query runs, so a load that throws is not retried and the
-            // tree keeps whatever rows were added before the error.
-            Carregado = 1;
+            // The rows load into a tree of their own, served and flagged only once every row has
+            // loaded: readers never see a tree being filled, and a load that throws is tried again
+            // at the next call.
             WSLog.GravaLog(1, "CarregaCidades novo Inicio ");
             WSLog.saveLOG("CarregaCidades novo Inicio ");
+            OSS oss = null;
             try
             {
+                KDTree<PointF> pTree = new KDTree<PointF>(2);
                 string SQL = String.Format("select latitude, longitude, rtrim(cidade), rtrim(regiao)  from tcidades order by latitude");
                 WSLog.saveLOG2(SQL);
-                OSS oss = new OSS(SQL, "dbZalnono");
+                oss = new OSS(SQL, "dbZalnono");
                 // Rows come sorted by latitude, and each one becomes a point keyed on latitude and
                 // longitude.
                 while (oss.dr.Read() == true)
@@ -43,16 +45,22 @@ namespace UtilsRoot
 
                     double Latitude = double.Parse(oss.dr[0].ToString());
                     double Longitude = double.Parse(oss.dr[1].ToString());
-                    pTreeCidades.AddPoint(new double[2] { Latitude, Longitude }, new PointF(Latitude, Longitude, FiltraString2(oss.dr[2].ToString()), FiltraString2(oss.dr[3].ToString())));
+                    pTree.AddPoint(new double[2] { Latitude, Longitude }, new PointF(Latitude, Longitude, FiltraString2(oss.dr[2].ToString()), FiltraString2(oss.dr[3].ToString())));
                 }
 
                 oss.Dispose();
+                pTreeCidades = pTree;
                 Carregado = 1;
 
             } catch (Exception e)
             {
                 WSLog.saveLOG("CarregaCidades Erro = " + e.Message);
                 WSLog.GravaLog(1, "CarregaCidades Erro = " + e.Message);
+            }
+            finally
+            {
+                if (oss != null)
+                    oss.Dispose();
             }
 
             WSLog.GravaLog(1, "CarregaCidades Fim");
@@ -145,6 +153,7 @@ namespace UtilsRoot
             int x = -1;
             if (oss.dr.Read() == true)
                 x = int.Parse(oss.dr[0].ToString());
+            oss.Dispose();
             if (x == ContReferencia) return;
             
             
@@ -197,6 +206,7 @@ namespace UtilsRoot
             catch (Exception e)
             {
                 WSLog.GravaLog(1, "CarregaReferencias Erro = " + e.Message);
+                oss.Dispose();
             }
 
             WSLog.GravaLog(1, "CarregaReferencias Fim ");
@@ -274,7 +284,7 @@ namespace UtilsRoot
             double dLat = (ponto2.Y - ponto1.Y) * toRad;
             double dLon = (ponto2.X - ponto1.X) * toRad;
             double a = Math.Sin(dLon / 2) * Math.Sin(dLon / 2) +
-                        Math.Cos(ponto1.X * toRad) * Math.Cos(ponto1.X * toRad) *
+                        Math.Cos(ponto1.X * toRad) * Math.Cos(ponto2.X * toRad) *
                         Math.Sin(dLat / 2) * Math.Sin(dLat / 2);
             double c = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
             double d = 6368.1 * c;

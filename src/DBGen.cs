@@ -398,7 +398,7 @@ public class DBGen
             o = new OSS(sQuery, "dbZalnoNo");
             if (o.dr.Read())
             {
-                bRet = int.Parse(o.dr["evento"].ToString()) == 57; // 0x39
+                bRet = int.Parse(o.dr["evento"].ToString()) == Constantes.EVT_INICIO_MODO_SLEEP;
             }
 
         }

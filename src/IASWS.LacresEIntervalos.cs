@@ -94,7 +94,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "5F").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, Constantes.MSG_ACORDAR).ToString();
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -711,8 +711,8 @@ public partial class IASWS : System.Web.Services.WebService{
 
         // A failed lookup returns 308 when the unit supports the legacy format and 301 otherwise.
         if (ret.Length == 0 &&
-            !ObtemDadosEnvioTeleComando("5C", IdTerminal, ref IdTerminalInformacao, ref LegacySuportado))
-            ret = "ERR_" + (LegacySuportado ? "308" : "301");
+            !ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, IdTerminal, ref IdTerminalInformacao, ref LegacySuportado))
+            ret = "ERR_" + (LegacySuportado ? Constantes.Erro_XML_Sleep : Constantes.Erro_XML_TGPRS);
 
         // A text longer than the macro's fixed length can't be sent.
         if (ret.Length == 0 && sTexto.Length > TamMF)

@@ -124,7 +124,7 @@ public partial class IASWS : System.Web.Services.WebService{
                 {
                     bool bModoSleepOn = false;
                     int DesabilitaGPRS = 0;
-                    if (ObtemDadosEnvioTeleComando("5C", rID, ref DesabilitaGPRS, ref bModoSleepOn))
+                    if (ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, rID, ref DesabilitaGPRS, ref bModoSleepOn))
                     {
                         sbStatus.Append(String.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>",
                                                         rID,
@@ -136,7 +136,7 @@ public partial class IASWS : System.Web.Services.WebService{
                     {
                         sbStatus.Append(String.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>",
                                                         rID,
-                                                        "ERR_" + (bModoSleepOn ? "308" : "301")));
+                                                        "ERR_" + (bModoSleepOn ? Constantes.Erro_XML_Sleep : Constantes.Erro_XML_TGPRS)));
                     }
                 }
 
@@ -254,7 +254,7 @@ public partial class IASWS : System.Web.Services.WebService{
             {
                 bool bModoSleepOn = false;
                 int DesabilitaGPRS = 0;
-                if (ObtemDadosEnvioTeleComando("5C", rID, ref DesabilitaGPRS, ref bModoSleepOn))
+                if (ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, rID, ref DesabilitaGPRS, ref bModoSleepOn))
                 {
                     sbStatus.Append(String.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>",
                                                     rID,
@@ -266,7 +266,7 @@ public partial class IASWS : System.Web.Services.WebService{
                 {
                     sbStatus.Append(String.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>",
                                                     rID,
-                                                    "ERR_" + (bModoSleepOn ? "308" : "301")));
+                                                    "ERR_" + (bModoSleepOn ? Constantes.Erro_XML_Sleep : Constantes.Erro_XML_TGPRS)));
                 }
             }
 
@@ -328,13 +328,13 @@ public partial class IASWS : System.Web.Services.WebService{
 
         bool v_CmdsAceitosIridium = DBGen.PermitidoEnviarViaDPlus(NewCodMsg) ||
                                     (IsSateliteIridiumMsgLivre(tipocom, Versao) && (NewCodMsg.Equals("13") || NewCodMsg.Equals("6B"))) ||
-                                    (IsSateliteIridiumObvarix(tipocom, Versao) && NewCodMsg.Equals("6A")) ||
-                                    (NewCodMsg.Equals("5F")) || NewCodMsg.Equals("11");             
+                                    (IsSateliteIridiumObvarix(tipocom, Versao) && NewCodMsg.Equals(Constantes.MSG_PreencheFormulario)) ||
+                                    (NewCodMsg.Equals(Constantes.MSG_ACORDAR)) || NewCodMsg.Equals("11");             
 
         if (tecnologia == 6)
         {
 
-            if (DBGen.RastreadorEmModoEconomia(pIdTerminal) && !(NewCodMsg.Equals("5F")) && !(NewCodMsg.Equals("11")))
+            if (DBGen.RastreadorEmModoEconomia(pIdTerminal) && !(NewCodMsg.Equals(Constantes.MSG_ACORDAR)) && !(NewCodMsg.Equals("11")))
             {
                 retorno = false;
                 ModoSleep = true;

@@ -52,7 +52,7 @@ using System.Security.Policy;
 
 
 
-            if (ObtemDadosEnvioTeleComando("5C", int.Parse(IdTerminal), ref iResultado, ref bResultado))
+            if (ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, int.Parse(IdTerminal), ref iResultado, ref bResultado))
             {
                 if (verificar_consistencias(IdTerminal, IdModTransicao) == "0")
                 {

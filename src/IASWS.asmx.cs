@@ -115,9 +115,9 @@ public partial class IASWS : System.Web.Services.WebService
 
                 // When this returns false, no command is inserted for the terminal. bRdBl, set by
                 // the call, decides which error code that terminal reports.
-                if (ObtemDadosEnvioTeleComando("5C", terminal, ref oTerminal, ref bRdBl))
+                if (ObtemDadosEnvioTeleComando(UtilsRoot.Constantes.MSG_ConfMacros, terminal, ref oTerminal, ref bRdBl))
                 {
-                    sCSB = DBGen.INSERE_Cmd_Avulso("60", id, terminal, oTerminal, Cmd, sMsg);
+                    sCSB = DBGen.INSERE_Cmd_Avulso(UtilsRoot.Constantes.MSG_MsgPreDefinida, id, terminal, oTerminal, Cmd, sMsg);
 
                     sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, sCSB));
                     UtilsRoot.WSLog.saveLOG("enviaMensagemPreDefinida sRes=" + sCSB);
@@ -135,7 +135,7 @@ public partial class IASWS : System.Web.Services.WebService
                     // Code 308 is used when bRdBl was set by ObtemDadosEnvioTeleComando, otherwise
                     // 301. The status has the same shape as a successful entry, so clients parse
                     // both the same way.
-                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, ("ERR_" + (bRdBl ? "308" : "301"))));
+                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, ("ERR_" + (bRdBl ? UtilsRoot.Constantes.Erro_XML_Sleep : UtilsRoot.Constantes.Erro_XML_TGPRS))));
                 }
             }
 

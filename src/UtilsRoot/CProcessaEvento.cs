@@ -451,7 +451,7 @@ namespace UtilsRoot {
 			int iEficiencia;
 			int i;
 			string sResult = "";
-			if (Evento == 0xC1) {
+			if (Evento == Constantes.EVT_ALARMES_EVENTOS_HYUNDAI) {
 				//Alarmes
 				iAux = Hex2Int(ValToken);
 				sResult = sResult + "<AlarmesHyundai> ";
@@ -473,7 +473,7 @@ namespace UtilsRoot {
 				sResult = sResult + "<ModoUsuario> " + ((int)(iAux & 0x3)).ToString() + " </ModoUsuario>";
 				sResult = sResult + " </EventosHyundai> ";
 
-			} else if (Evento == 0xC2) {
+			} else if (Evento == Constantes.EVT_FALHA_MOTOR_HYUNDAI) {
 				//Falha Motor FEEC4 - J1939
 				iAux = Hex2Int(ValToken.Substring((18), 2));
 				sResult = sResult + "<FalhaMotorHyundai> ";
@@ -523,7 +523,7 @@ namespace UtilsRoot {
 				sResult = sResult + "<FMI2> " + IntToHex(FMI2, 2) + " </FMI2>";
 				sResult = sResult + "</FalhaMotorHyundai> ";
 
-			} else if (Evento == 0xC3) {
+			} else if (Evento == Constantes.EVT_FALHA_MAQUINA_HYUNDAI) {
 				//Falha Maquina FECC4
 				string FalhaMaquinaHyundai;
 				FalhaMaquinaHyundai = "";
@@ -534,7 +534,7 @@ namespace UtilsRoot {
 				}
 				sResult = sResult + "<FalhaMaquinaHyundai> " + FalhaMaquinaHyundai + "</FalhaMaquinaHyundai>";
 
-			} else if (Evento == 0xC4) {
+			} else if (Evento == Constantes.EVT_INFO_PERIO_HYUNDAI) {
 				//Alarmes
 				iAux = Hex2Int(ValToken.Substring((28), 4));
 				sResult = sResult + "<AlarmesHyundai> ";
@@ -1567,7 +1567,7 @@ namespace UtilsRoot {
 		int IdMsgConfirmacao;
 		bool bEncontrouToken5;
 		int IdEventoPersonalizado;
-		int NumSequenciaSistema;
+		int TamComplementoEvt;
 		string ComplementoEvt;
 		int TipoMsgReturn;
 		int validade;		// token dentro do teleevento para saber se aguarda localizacao calculada
@@ -1581,7 +1581,7 @@ namespace UtilsRoot {
 		IdTerminal = 0;
 		SequenciaChegada = 0;
 		SequenciaSaida = 0;
-		NumSequenciaSistema = 0;
+		TamComplementoEvt = 0;
 		IdEventoPersonalizado = 0;
 		EventoSistema = 0;
 		TipoMensagem = 0;
@@ -1625,17 +1625,17 @@ namespace UtilsRoot {
 			process = Post.Substring(m,o - m);
 			// Token 0x05 sets CodMsg, and the 0x3A switch further down reads CodMsg. So the 0x05
 			// token must come before 0x3A in the post, or the complement is decoded as event 0.
-			if (iHex == 0x05)	{
+			if (iHex == Constantes.TK_CODMSG)	{
 				CodMsg = Hex2Int(process);
-				if(Hex2Int(process) == 104) {
+				if(Hex2Int(process) == Constantes.EVT_PERSONALIZADO) {
 					// posição por interrupção de portão
 					bLocaliza = true;
 				}
 			}
-			if (iHex == 0x38)	{
+			if (iHex == Constantes.TK_EVENTO)	{
 				CodMsg = StrToInt(process); //TIPO ATUALIZACAO
 			}
-			if (iHex == 0x21)	{
+			if (iHex == Constantes.TK_IDTERMINAL)	{
 				IdTerminal = Hex2Int(process);
 				// Posts from a tracker whose model starts with "54" give an empty result, and the
 				// callers then return "" for the whole event.
@@ -1645,13 +1645,13 @@ namespace UtilsRoot {
 					return "";
 				}
 			}
-			if (iHex == 0x39)	{
-				NumSequenciaSistema = StrToInt(process);
+			if (iHex == Constantes.TK_TAM_COMPLEMENTOEVT)	{
+				TamComplementoEvt = StrToInt(process);
 			}
-			if (iHex == 0xEB)	{
+			if (iHex == Constantes.TK_ID_EVT_PERSONALIZADO)	{
 				IdEventoPersonalizado = StrToInt(process);
 			}
-			if (iHex == 0xF0)	{
+			if (iHex == Constantes.TK_EVT_SISTEMA)	{
 				EventoSistema = StrToInt(process);
 			}
             if(iHex == 0x01)	{
@@ -1660,38 +1660,38 @@ namespace UtilsRoot {
 			// For code 104 the complement is only stored here. It is decoded after the loop by
 			// Processa_Evt_Personalizado, using the 0xEB and 0xF0 values, so those tokens may come
 			// anywhere in the post.
-			if ((iHex == 0x3A) && (bLocaliza != false))	{
+			if ((iHex == Constantes.TK_COMPLEMENTOEVT) && (bLocaliza != false))	{
             	ComplementoEvt = process;
             }	
-			else if (iHex == 0x3A)	{
+			else if (iHex == Constantes.TK_COMPLEMENTOEVT)	{
 				switch(CodMsg) { //Evento
-					case 4:
-					case 5:
-					case 13:
-					case 14:
-					case 24:
-					case 25:
+					case Constantes.EVT_CHEGADA:
+					case Constantes.EVT_SAIDA:
+					case Constantes.EVT_ABERTURA_BAU:
+					case Constantes.EVT_FECHAMENTO_BAU:
+					case Constantes.EVT_ENGATE_CARRETA:
+					case Constantes.EVT_DESENGATE_CARRETA:
 						resultado = resultado + "<Referencia>" + Hex2Long(process).ToString() + "</Referencia>";
 						break;
-					case 113:
-					case 114:
-					case 132:
-					case 133:
-					case 134:
-					case 135:
-					case 138:
+					case Constantes.EVT_SOLAR_POSAUTOMATICA:
+					case Constantes.EVT_SOLAR_POSAVULSA:
+					case Constantes.EVT_SOLAR_BATCRITICA:
+					case Constantes.EVT_SOLAR_BATBAIXA:
+					case Constantes.EVT_SOLAR_BATNORMAL:
+					case Constantes.EVT_SOLAR_STATUS_BATBAIXA:
+					case Constantes.EVT_SOLAR_STATUS_BATNORMAL:
 						// The solar status is emitted only when token 0x39 arrived earlier in the
 						// post with a value above zero.
-						if(NumSequenciaSistema > 0)
+						if(TamComplementoEvt > 0)
 							resultado = resultado + Processa_Evt_StsSolar(CodMsg, process);
 						break;
-					case 53:
+					case Constantes.EVT_TEMPERATURA:
 						resultado = resultado + Processa_Evt_Temperatura(process);
 						break;
-					case 120:
-					case 121:
-					case 122:
-					case 123:
+					case Constantes.EVT_ENTROU_AREA_ALVO:
+					case Constantes.EVT_SAIU_AREA_ALVO:
+					case Constantes.EVT_CMD_CHEGADA_ALVO:
+					case Constantes.EVT_CMD_SAIDA_ALVO:
 						// The target number is the first 8 hex characters. On a shorter complement
 						// it falls back to 0 and the lookup reports the target as unidentified.
 						try	{	// as vezes chega q o tamanho do alvo eh menor q 8 chars
@@ -1703,8 +1703,8 @@ namespace UtilsRoot {
 						}
 						resultado = resultado + Obtem_Nome_Alvo(SequenciaChegada, IdTerminal);
 						break;
-					case 124:
-					case 125:
+					case Constantes.EVT_INICIO_ATENDIMENTO:
+					case Constantes.EVT_FIM_ATENDIMENTO:
 						try	{
 							// Characters 2-7 hold the target number and characters 0-1 the
 							// operation result. Either field falls back to 0 on its own.
@@ -1724,12 +1724,12 @@ namespace UtilsRoot {
 						resultado = resultado + Obtem_Nome_Alvo(SequenciaChegada, IdTerminal);
 						resultado = resultado + " <Resultado_Operacao> " + SequenciaSaida.ToString() + " </Resultado_Operacao>";
 						break;
-					case 22:
-					case 23:
+					case Constantes.EVT_ENTRADA_AREA:
+					case Constantes.EVT_SAIDA_AREA:
 						resultado = resultado + Processa_Evt_Area(process);
 						break;
-					case 148:
-					case 149:
+					case Constantes.EVT_ELP_CHEGADA:
+					case Constantes.EVT_ELP_SAIDA:
 						try {
 							// An 8-character complement keeps its byte at characters 6-7, and a
 							// longer one at 14-15. Bit 7 is reported inverted as TipoMsg, and the
@@ -1746,7 +1746,7 @@ namespace UtilsRoot {
 							}
 							resultado = resultado + " <SequenciaChegada> " + SequenciaChegada.ToString() + " </SequenciaChegada>";
 
-							if(CodMsg == 149) {
+							if(CodMsg == Constantes.EVT_ELP_SAIDA) {
 								i = Hex2Int(process.Substring((iif((process.TrimEnd().Length == 8), 4, 12)) , 2));
 								SequenciaSaida = i;
 								resultado = resultado + " <SequenciaSaida> " + SequenciaSaida.ToString() + " </SequenciaSaida>";
@@ -1756,7 +1756,7 @@ namespace UtilsRoot {
 							WSLog.saveLOG("Erro  " + exc.Message + " Erro ao processar o complemento do teleevento logístico " + CodMsg.ToString() + ". ComplementoEvt = " + process +  "; IdTerminal = " + IdTerminal.ToString());
 						}
 						break;
-					case 169:
+					case Constantes.EVT_MENSAGEM_RECEPCAO_OK:
             			try {
             			    // The last two characters are the message type and the two before them
             			    // the confirmation id. Example: "...0A03" gives type 3 and id 10.
@@ -1772,7 +1772,7 @@ namespace UtilsRoot {
 							WSLog.saveLOG("Erro  " + exc.Message + " Erro ao processar o complemento do teleevento logístico Evento[RECEPCAO_OK=169] para IdTerminal = " + IdTerminal.ToString());
 						}
             			break;
-					case 178:
+					case Constantes.EVT_TIMEOUT_RECEPCAO:
             			try {
             			    string global_xml2 = process.Substring((process.Length - 2)).Substring(0,2);
             				TipoMensagem = Hex2Int(global_xml2);
@@ -1786,7 +1786,7 @@ namespace UtilsRoot {
 							WSLog.saveLOG("Erro  " + exc.Message + " Erro ao processar o complemento do teleevento logístico Evento[TIMEOUT_RECEPCAO=178] para IdTerminal= " + IdTerminal.ToString());
 						}
             			break;
-					case 179:
+					case Constantes.EVT_FALHA_PROCESSAMENTO:
             			try {
             		        string global_xml4 = process.Substring((process.Length - 2)).Substring(0,2);
             				TipoMensagem = Hex2Int(global_xml4);
@@ -1800,13 +1800,13 @@ namespace UtilsRoot {
 							WSLog.saveLOG("Erro  " + exc.Message + " Erro ao processar o complemento do teleevento logístico Evento[FALHA_PROCESSAMENTO=179] para IdTerminal= " + IdTerminal.ToString());
 						}
 						break;
-					case 236:
+					case Constantes.EVT_UMIDADE:
 						resultado = resultado + Processa_Evt_Umidade(process);
 						break;
-					case 237:
+					case Constantes.EVT_TEMPERATURAUMIDADE:
 						resultado = resultado + Processa_Evt_TemperaturaUmidade(process);
 						break;
-					case 193:
+					case Constantes.EVT_ALARMES_EVENTOS_HYUNDAI:
 						{
 							try {
 								WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento Telemetria Hyundai [CODIGO=" + CodMsg.ToString() + "] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1817,7 +1817,7 @@ namespace UtilsRoot {
 							}
 							break;
 						}
-					case 194:
+					case Constantes.EVT_FALHA_MOTOR_HYUNDAI:
 						{
 							try {
 								WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento Telemetria Hyundai [CODIGO=" + CodMsg.ToString() + "] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1828,7 +1828,7 @@ namespace UtilsRoot {
 							}
 							break;
 						}
-					case 195:
+					case Constantes.EVT_FALHA_MAQUINA_HYUNDAI:
 						{
 							try {
 								WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento Telemetria Hyundai [CODIGO=" + CodMsg.ToString() + "] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1839,7 +1839,7 @@ namespace UtilsRoot {
 							}
 							break;
 						}
-					case 196:
+					case Constantes.EVT_INFO_PERIO_HYUNDAI:
 						{
 							try {
 								WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento Telemetria Hyundai [CODIGO=" + CodMsg.ToString() + "] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1850,7 +1850,7 @@ namespace UtilsRoot {
 							}
 							break;
 						}
-					case 184:
+					case Constantes.EVT_TELEMETRIA_MTO:
 						{
 							try {
 								WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento Telemetria MTO Killer [CODIGO=" + CodMsg.ToString() + "] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1903,7 +1903,7 @@ namespace UtilsRoot {
 					WSLog.saveLOG2("IdToken == 38 ValToken=" + process);
 				}
 				// Under code 129 the 0xDF value is blanked to a single space.
-				if ((CodMsg == 129) && (iHex == 0xDF))	{
+				if ((CodMsg == Constantes.EVT_STATUS_ENVIO_TELECOMANDO) && (iHex == 0xDF))	{
 				    // Evento 129
 				    // sruido na msg 38 (telecomando in vitro) - nao tratado por processa_evt_telecom
 				    WSLog.saveLOG2("(Evento == 129) && (IdToken == 223)");
@@ -2048,12 +2048,12 @@ namespace UtilsRoot {
 			Port = 0;
 			CodMsg = 0;
 
-			auxm = GetToken(strpost, "27");	// IdStatus
+			auxm = GetToken(strpost, Constantes.TK_IdStatus);	// IdStatus
 			if(auxm != "") {
 				IdStatus = int.Parse(auxm);
 			}
 
-			auxm = GetToken(strpost, "28");	// StatusEnvio
+			auxm = GetToken(strpost, Constantes.TK_StsEnvio);	// StatusEnvio
 			if(auxm != "") {
 				StatusEnvio = int.Parse(auxm);
 			}
@@ -2063,7 +2063,7 @@ namespace UtilsRoot {
 				CallProgress = int.Parse(auxm);
 			}
 			
-			auxm = GetToken(strpost, "B0");	// IP
+			auxm = GetToken(strpost, Constantes.TK_IP);	// IP
 			if(auxm != "") {
 				if(auxm.TrimEnd() == "") {
 					IP = "0.0.0.0";
@@ -2072,12 +2072,12 @@ namespace UtilsRoot {
 				}
 			}
 			
-			auxm = GetToken(strpost, "B1");	// Port
+			auxm = GetToken(strpost, Constantes.TK_Port);	// Port
 			if(auxm != "") {
 				Port = int.Parse(auxm);
 			}
 
-			auxm = GetToken(strpost, "E3");	// Operadora
+			auxm = GetToken(strpost, Constantes.TK_EVT_OPERADORA);	// Operadora
 			if(auxm != "") {
 				if(auxm.TrimEnd() == "") {
 					Operadora = 255;
@@ -2155,7 +2155,7 @@ namespace UtilsRoot {
 			int IdStatus = 0;
 			int CallProgress = 0;
 			
-			string auxm = GetToken(strPost, "27");	// IdStatus
+			string auxm = GetToken(strPost, Constantes.TK_IdStatus);	// IdStatus
 			if(auxm != "") {
 				IdStatus = int.Parse(auxm);
 			}
@@ -2215,7 +2215,7 @@ namespace UtilsRoot {
 
 		// verifica se é rastreador MTO7000 - nao trata post de span
 		int IdTerminal = 0;
-		aux = GetToken(strPost, "21");	// IdTerminal
+		aux = GetToken(strPost, Constantes.TK_IdTerminal);	// IdTerminal
 		if(aux != "") {
 			IdTerminal = Hex2Int(aux);
 			string Rastreador = ObtemModeloRastreador(IdTerminal);
@@ -2229,13 +2229,13 @@ namespace UtilsRoot {
 		resultado3 = "";
 		// Code 0x81 records the send status of a remote command before the event itself is
 		// decoded.
-		if(iHex == 0x81) {
+		if(iHex == Constantes.EVT_STATUS_ENVIO_TELECOMANDO) {
 			// atualiza tabela tTelecomando
 			Processa_StatusEnvio_Telecomando(strPost);
 			TempoLocalizacao = -1;  // evita chamar
 		}
 		// Call-progress handling for code 0x8C runs only when the caller passes 1.
-		if(GeraCallProgress == 1 && iHex == 0x8C) {		//Com Call Progress efetua tratamento especial
+		if(GeraCallProgress == 1 && iHex == Constantes.EVT_CALL_PROGRESS) {		//Com Call Progress efetua tratamento especial
 			// atualiza tabela tTelecomando
 			Processa_CallProgress_Telecomando(strPost);
 			TempoLocalizacao = -1;  // evita chamar

@@ -240,7 +240,7 @@ public class DBGen
     {
         string sRet = "";
         OSS o = null;
-        string sQuery = ""; ;
+        string sQuery = "";
         try
         {
             sQuery = string.Format("EXECUTE spRecMacro_V2 {0}, {1},'{2}', {3}, {4}, {5}", iIDConfig, iIDTerminal, SqlTexto(sOrigem), iDESABILITAR_GPRS, iIDUsuario, iIDSeqMsg);
@@ -306,7 +306,7 @@ public class DBGen
     {
         string sRet = "";
         OSS o = null;
-        string sQuery = ""; ;
+        string sQuery = "";
         try
         {
             sQuery = string.Format("EXECUTE dbZalnoNo..spTransmitirCerca '{0}', '{1}', {2}, {3}", SqlTexto(iIDTerminal), SqlTexto(sOrigem), iDESABILITAR_GPRS, iIDUsuario);
@@ -492,10 +492,6 @@ public class DBGen
                     {
                         sbRes.Append("</MensagemFormatada>");
                     }
-                    else
-                    {
-                        string datahora = o.dr["DH"].ToString();
-                    }
 
                     sbRes.Append(string.Format(@"<MensagemFormatada><IdMensagemFormatada>{0}</IdMensagemFormatada><NroSeqMacro>{1}</NroSeqMacro><TE>{2}</TE><TC>{3}</TC><NomeMensagemFormatada>{4}</NomeMensagemFormatada><idGrupo>{5}</idGrupo>", o.dr["IdMensagemFormatada"].ToString(), long.Parse(o.dr["NroSeqMacro"].ToString()).ToString("x"), o.dr["TE"].ToString(), o.dr["TC"].ToString(), XMLGen.clearXMLField(o.dr["NomeMensagemFormatada"].ToString()), o.dr["idGrupo"].ToString()));
                 }
@@ -671,7 +667,6 @@ public class DBGen
         catch (Exception e)
         {
             WSLog.saveLOG(String.Format("INSERE_MPD_Rec Exception =[{0}] Query=[{1}]", e.Message, sQuery));
-            string sRet = "ERR_" + XMLGen.ERROR_INVALIDIDBEXEC;
         }
     }
 
@@ -752,10 +747,6 @@ public class DBGen
                     if (sbRes.ToString().Length > 0)
                     {
                         sbRes.Append("</MensagemFormatada>");
-                    }
-                    else
-                    {
-                        string datahora = o.dr["DH"].ToString();
                     }
                     sbRes.Append(string.Format(@"<MensagemFormatada><IdMensagemFormatada>{0}</IdMensagemFormatada><NroSeqMacro>{1}</NroSeqMacro><TE>{2}</TE><TC>{3}</TC><NomeMensagemFormatada>{4}</NomeMensagemFormatada><idGrupo>{5}</idGrupo>", o.dr["IdMensagemFormatada"].ToString(), long.Parse(o.dr["NroSeqMacro"].ToString()).ToString("x"), o.dr["TE"].ToString(), o.dr["TC"].ToString(), XMLGen.clearXMLField(o.dr["NomeMensagemFormatada"].ToString()), o.dr["idGrupo"].ToString()));
                 }

@@ -55,7 +55,7 @@ public partial class IASWS : System.Web.Services.WebService
         WSLog.GravaLog(1, "ObtemEventosCtrlEvt Inicio (Usuario=" + Usuario + ")  UltimoSequencialCtrl=" + UltimoSequencialCtrl.ToString() + " TELEEVT=" + TELEEVT);
 
         // Leitura de Parametros
-        CProcessaEvento.VerificaLocalizacao = System.Web.Configuration.WebConfigurationManager.AppSettings["VerificaLocalizacao"].ToString().ToString();
+        CProcessaEvento.VerificaLocalizacao = System.Web.Configuration.WebConfigurationManager.AppSettings["VerificaLocalizacao"].ToString();
         CProcessaEvento.ObtemCidadeRegiao = System.Web.Configuration.WebConfigurationManager.AppSettings["ObtemCidadeRegiao"].ToString();
 
         QtdEventosCtrl = System.Web.Configuration.WebConfigurationManager.AppSettings["QtdEventosCtrl"].ToString();
@@ -87,7 +87,7 @@ public partial class IASWS : System.Web.Services.WebService
             // A negative sequence skips all reading, so the method returns an empty string.
             if (UltimoSequencialCtrl >= 0)
             {
-                UltimoSequencialAux = ExecSqlRetInt("select max(NumSeq) from " + "tEvtPostPartitionCtrl" + " (nolock)  where CodMsg in (" + FiltraLista(TELEEVT) + ") ", "dbBase");
+                UltimoSequencialAux = ExecSqlRetInt("select max(NumSeq) from tEvtPostPartitionCtrl (nolock)  where CodMsg in (" + FiltraLista(TELEEVT) + ") ", "dbBase");
                 // If the client asks for a sequence beyond the newest one stored, the position is
                 // pulled back to max-1. The newest event is then sent again, and the client does
                 // not wait for a number that does not exist yet. For example, a max of 500 with a
@@ -166,7 +166,7 @@ public partial class IASWS : System.Web.Services.WebService
 
             if (UltimoSeqCtrlImport >= 0)
             {
-                UltimoSequencialAux = ExecSqlRetInt("select max(NumSeq) from " + "tEvtPostCtrlIASWS01" + " (nolock)  ", "dbBase");
+                UltimoSequencialAux = ExecSqlRetInt("select max(NumSeq) from tEvtPostCtrlIASWS01 (nolock)  ", "dbBase");
                 if (UltimoSequencialAux < UltimoSeqCtrlImport)
                 {
                     WSLog.saveLOG("Pedido Maior que o ultimo UltimoSeqCtrlImport=" + UltimoSeqCtrlImport.ToString() + " UltimoSequencialAux=" + UltimoSequencialAux.ToString());
@@ -178,8 +178,7 @@ public partial class IASWS : System.Web.Services.WebService
                 // At most QtdEventosCtrl rows are returned, strictly after the last sequence and
                 // in ascending order. The client's next call should pass the NumSeq of the last
                 // row it received.
-                sSql = "select top " + QtdEventosCtrl + " NumSeq, Post from " + "tEvtPostCtrlIASWS01" + " where NumSeq > " + UltimoSeqCtrlImport.ToString() + " order by NumSeq";
-                sSql = String.Format(sSql);
+                sSql = "select top " + QtdEventosCtrl + " NumSeq, Post from tEvtPostCtrlIASWS01 where NumSeq > " + UltimoSeqCtrlImport.ToString() + " order by NumSeq";
                 WSLog.saveLOG(sSql);
                 oss = new OSS(sSql, "dbBase");
 
@@ -597,7 +596,7 @@ public partial class IASWS : System.Web.Services.WebService
 
         // The command code "11" is what distinguishes this request. The other single-command
         // methods differ only in the code they send.
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "11").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "11");
 
         WSLog.GravaLog(2, "Fim");
 
@@ -757,7 +756,7 @@ public partial class IASWS : System.Web.Services.WebService
 
 
         // Sends command code "15". The unblock method sends "16".
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "15").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "15");
 
         WSLog.GravaLog(2, "Fim");
 
@@ -791,7 +790,7 @@ public partial class IASWS : System.Web.Services.WebService
         if (ret != "") return ret;
 
 
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "16").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "16");
 
         WSLog.GravaLog(2, "Fim");
 
@@ -825,7 +824,7 @@ public partial class IASWS : System.Web.Services.WebService
 
 
         // Sends command code "2F".
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "2F").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "2F");
 
         WSLog.GravaLog(2, "Fim");
 
@@ -857,7 +856,7 @@ public partial class IASWS : System.Web.Services.WebService
 
 
         // Sends command code "52".
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "52").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "52");
 
         WSLog.GravaLog(2, "Fim");
 
@@ -891,7 +890,7 @@ public partial class IASWS : System.Web.Services.WebService
 
 
         // Sends command code "14".
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "14").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "14");
 
         WSLog.GravaLog(2, "Inicio");
 
@@ -929,7 +928,7 @@ public partial class IASWS : System.Web.Services.WebService
 
 
         // Sends command code "3F".
-        ret = EnviaComandoSimples(idVeiculo, id_usuario, "3F").ToString();
+        ret = EnviaComandoSimples(idVeiculo, id_usuario, "3F");
 
         WSLog.GravaLog(2, "Fim");
 

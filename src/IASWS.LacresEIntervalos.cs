@@ -45,7 +45,7 @@ public partial class IASWS : System.Web.Services.WebService{
 
         // "22" is the command code sent to the tracker. It differs from the rate-limit code 17
         // used above.
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "22").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "22");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -94,7 +94,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, Constantes.MSG_ACORDAR).ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, Constantes.MSG_ACORDAR);
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -119,7 +119,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "23").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "23");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -144,7 +144,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "24").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "24");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -169,7 +169,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "E8").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "E8");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -194,7 +194,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "1F").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "1F");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -219,7 +219,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "20").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "20");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -244,7 +244,7 @@ public partial class IASWS : System.Web.Services.WebService{
         {
             return error;
         }
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "21").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "21");
         WSLog.GravaLog(2, "Fim");
         return ret;
     }
@@ -278,7 +278,7 @@ public partial class IASWS : System.Web.Services.WebService{
     			return error;
     	}
     	
-    	string ret = EnviaComandoLacrarMotor(idVeiculo, idUsuarioMR, TempoLacreMotor.ToString()).ToString();
+    	string ret = EnviaComandoLacrarMotor(idVeiculo, idUsuarioMR, TempoLacreMotor.ToString());
     	WSLog.GravaLog(2, "Fim");
     	return ret;
     }    
@@ -378,7 +378,7 @@ public partial class IASWS : System.Web.Services.WebService{
     	
 
     	long idSequencia = -1;
-    	string ret = EnviaComandoAlterarIntervaloSateliteTemporario(idVeiculo, idUsuarioMR, Intervalo, Periodo, ref idSequencia).ToString();
+    	string ret = EnviaComandoAlterarIntervaloSateliteTemporario(idVeiculo, idUsuarioMR, Intervalo, Periodo, ref idSequencia);
 
 		// The ref value is set by the send method on every path, so -1 here means the command was
 		// not accepted.
@@ -493,7 +493,7 @@ public partial class IASWS : System.Web.Services.WebService{
     	}
     	
     	long idSequencia = -1;
-    	string ret = EnviaComandoAlterarIntervaloPosicao(idVeiculo, idUsuarioMR, Intervalo_DPLUS, Intervalo_SMS, Intervalo_IP, ref idSequencia).ToString();
+    	string ret = EnviaComandoAlterarIntervaloPosicao(idVeiculo, idUsuarioMR, Intervalo_DPLUS, Intervalo_SMS, Intervalo_IP, ref idSequencia);
 
 		if (idSequencia >= 0)
 		{	
@@ -597,7 +597,7 @@ public partial class IASWS : System.Web.Services.WebService{
     			return error;
     	}
     	
-    	string ret = EnviaComandoAutorizar(idVeiculo, idUsuarioMR, TipoAutorizacao).ToString();
+    	string ret = EnviaComandoAutorizar(idVeiculo, idUsuarioMR, TipoAutorizacao);
     	WSLog.GravaLog(2, "Fim");
     	return ret;
 	}
@@ -627,7 +627,7 @@ public partial class IASWS : System.Web.Services.WebService{
             return error;
         }
 
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "59").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "59");
         WSLog.GravaLog(2, "Fim");
         return ret;
 	}
@@ -656,7 +656,7 @@ public partial class IASWS : System.Web.Services.WebService{
             return error;
         }
 
-        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "7B").ToString();
+        string ret = EnviaComandoSimples(idVeiculo, idUsuarioMR, "7B");
         WSLog.GravaLog(2, "Fim");
         return ret;
 	}

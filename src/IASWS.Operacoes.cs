@@ -103,7 +103,6 @@ public partial class IASWS : WebService
                           sQry += "             else ' e processado com erros pelo veículo  '";
                           sQry += "\t\t\t end";
 
-                    sQry = sQry ?? "";
                           sQry += "          when 1   then 'Tentativas de envio esgotadas '";
                           sQry += "          when 16  then 'Aguardando conexão com veículo...'";
                           sQry += "          when 132 then 'Telecomando descartado'";
@@ -316,13 +315,11 @@ public partial class IASWS : WebService
             return Valida_Veiculo;
         }
 
-        int IdPerfilConfiguracao = idPerfilConfiguracao;
-        int IdTipoConfiguracao = TipoConfiguracao;
 
         WSLog.saveLOG("Operacao_Associar_Perfil ponto 1");
         string sQry = "SELECT TabelaConf, FlagCentralRastSeg, CodMsgHex" +
                                " FROM tOpcoesOPeracao " +
-                               " WHERE IdOpcao = " + IdTipoConfiguracao;
+                               " WHERE IdOpcao = " + TipoConfiguracao;
 
 
         WSLog.saveLOG("Operacao_Associar_Perfil ponto 2 - sQry = " + sQry);
@@ -356,7 +353,7 @@ public partial class IASWS : WebService
         // 3. TabelaConf then goes into the FROM clause as it is, so it must be a table name.
         if (TabelaConf == "")
         {
-            return Status_Associar_Perfil(IdTerminal.ToString(), IdPerfilConfiguracao.ToString(), IdTipoConfiguracao.ToString(), "3");
+            return Status_Associar_Perfil(IdTerminal.ToString(), idPerfilConfiguracao.ToString(), TipoConfiguracao.ToString(), "3");
         }
 
 
@@ -364,16 +361,16 @@ public partial class IASWS : WebService
         sQry += " FROM " + TabelaConf;
         // Rows with IdTerminal = 0 and IdSequencia = 0 act as the profile templates; the profile
         // must exist as one of these before it can be associated.
-        sQry += " WHERE IdTerminal = 0 AND IdSequencia = 0 AND IdConfig = " + IdPerfilConfiguracao;
+        sQry += " WHERE IdTerminal = 0 AND IdSequencia = 0 AND IdConfig = " + idPerfilConfiguracao;
 
         // Types 8, 9, 12 and 13 filter on FlagCentralRastSeg, while 10 and 11 use
         // FlagCentralSegRast with the same flag value. Any other type adds no flag filter, so the
         // first template row with a matching IdConfig is accepted.
-        if ((IdTipoConfiguracao == 8) || (IdTipoConfiguracao == 9) || (IdTipoConfiguracao == 12) || (IdTipoConfiguracao == 13))
+        if ((TipoConfiguracao == 8) || (TipoConfiguracao == 9) || (TipoConfiguracao == 12) || (TipoConfiguracao == 13))
         {
             sQry += " AND FlagCentralRastSeg = '" + FlagCentralRastSeg + "'";
         }
-        else if ((IdTipoConfiguracao == 10) || (IdTipoConfiguracao == 11))
+        else if ((TipoConfiguracao == 10) || (TipoConfiguracao == 11))
         {
             sQry += " AND FlagCentralSegRast = '" + FlagCentralRastSeg + "'";
         }
@@ -403,25 +400,25 @@ public partial class IASWS : WebService
        // The profile is missing from the template rows for this type; this is reported as 2.
        if (IdConfigAux == "")
        {
-           return Status_Associar_Perfil(IdTerminal.ToString(), IdPerfilConfiguracao.ToString(), IdTipoConfiguracao.ToString(), "2");
+           return Status_Associar_Perfil(IdTerminal.ToString(), idPerfilConfiguracao.ToString(), TipoConfiguracao.ToString(), "2");
        }
 
 
-       WSLog.saveLOG("Operacao_Associar_Perfil ponto 5 - exec spAssociaPerfil " +IdPerfilConfiguracao.ToString () +", " +IdTerminal.ToString () +", '" +TabelaConf +"', " +CodMsgHex.ToString () +", '" +FlagCentralRastSeg +"', 0");
+       WSLog.saveLOG("Operacao_Associar_Perfil ponto 5 - exec spAssociaPerfil " +idPerfilConfiguracao.ToString () +", " +IdTerminal.ToString () +", '" +TabelaConf +"', " +CodMsgHex.ToString () +", '" +FlagCentralRastSeg +"', 0");
        
 
         // The last argument 0 is the base association. Types 8 and 9 also run it with 1 and 2
         // below, so those types make three calls in this fixed order.
-        OSS.ExecClose("exec spAssociaPerfil " +IdPerfilConfiguracao.ToString () +", " +IdTerminal.ToString () +", '" +TabelaConf +"', " +CodMsgHex.ToString () +", '" +FlagCentralRastSeg +"', 0" ,"dbZalnono" );
+        OSS.ExecClose("exec spAssociaPerfil " +idPerfilConfiguracao.ToString () +", " +IdTerminal.ToString () +", '" +TabelaConf +"', " +CodMsgHex.ToString () +", '" +FlagCentralRastSeg +"', 0" ,"dbZalnono" );
 
-        if ((IdTipoConfiguracao == 8) || (IdTipoConfiguracao == 9))
+        if ((TipoConfiguracao == 8) || (TipoConfiguracao == 9))
         {
-            OSS.ExecClose("exec spAssociaPerfil " + IdPerfilConfiguracao.ToString() + ", " + IdTerminal.ToString() + ", '" + TabelaConf + "', " + CodMsgHex.ToString() + ", '" + FlagCentralRastSeg + "', 1", "dbZalnono");
-            OSS.ExecClose("exec spAssociaPerfil " + IdPerfilConfiguracao.ToString() + ", " + IdTerminal.ToString() + ", '" + TabelaConf + "', " + CodMsgHex.ToString() + ", '" + FlagCentralRastSeg + "', 2", "dbZalnono");
+            OSS.ExecClose("exec spAssociaPerfil " + idPerfilConfiguracao.ToString() + ", " + IdTerminal.ToString() + ", '" + TabelaConf + "', " + CodMsgHex.ToString() + ", '" + FlagCentralRastSeg + "', 1", "dbZalnono");
+            OSS.ExecClose("exec spAssociaPerfil " + idPerfilConfiguracao.ToString() + ", " + IdTerminal.ToString() + ", '" + TabelaConf + "', " + CodMsgHex.ToString() + ", '" + FlagCentralRastSeg + "', 2", "dbZalnono");
         }
 
         WSLog.saveLOG("Operacao_Associar_Perfil ponto 6");
-        string strRetorno = Status_Associar_Perfil(IdTerminal.ToString(), IdPerfilConfiguracao.ToString(), IdTipoConfiguracao.ToString(), "0");
+        string strRetorno = Status_Associar_Perfil(IdTerminal.ToString(), idPerfilConfiguracao.ToString(), TipoConfiguracao.ToString(), "0");
 
         WSLog.GravaLog(2, "Fim");
         return strRetorno;
@@ -475,11 +472,10 @@ public partial class IASWS : WebService
             return Valida_Veiculo;
         }
 
-        int IdTipoConfiguracao = TipoConfiguracao;
         string TabelaConf = "";
         string FlagCentralRastSeg = "";
 
-        string sQry = "SELECT TabelaConf, FlagCentralRastSeg, CodMsgHex FROM tOpcoesOPeracao  WHERE IdOpcao = " + IdTipoConfiguracao;
+        string sQry = "SELECT TabelaConf, FlagCentralRastSeg, CodMsgHex FROM tOpcoesOPeracao  WHERE IdOpcao = " + TipoConfiguracao;
 
         WSLog.saveLOG("Operacao_Transmitir_Perfil sQry = " + sQry);
 
@@ -508,7 +504,7 @@ public partial class IASWS : WebService
 
         if (TabelaConf == "")
         {
-            return Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 3);
+            return Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 3);
         }
 
 
@@ -518,11 +514,11 @@ public partial class IASWS : WebService
         // row picks the highest sequence already associated with this terminal.
         sQry += " WHERE IdTerminal = " + NumeroSql(idTerminal) + " AND IdSequencia <> 0 ";
 
-        if ((IdTipoConfiguracao == 8) || (IdTipoConfiguracao == 9) || (IdTipoConfiguracao == 12) || (IdTipoConfiguracao == 13))
+        if ((TipoConfiguracao == 8) || (TipoConfiguracao == 9) || (TipoConfiguracao == 12) || (TipoConfiguracao == 13))
         {
             sQry += " AND FlagCentralRastSeg = '" + FlagCentralRastSeg + "'";
         }
-        else if ((IdTipoConfiguracao == 10) || (IdTipoConfiguracao == 11))
+        else if ((TipoConfiguracao == 10) || (TipoConfiguracao == 11))
         {
             sQry += " AND FlagCentralSegRast = '" + FlagCentralRastSeg + "'";
         }
@@ -554,13 +550,13 @@ public partial class IASWS : WebService
         // as an unknown type.
         if (IdConfig == "")
         {
-            return Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 3);
+            return Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 3);
         }
 
         // The argument order is positional and must match the parameter list of
         // spTransItemOperacao.
         sQry = "exec spTransItemOperacao 0,  "
-               + IdConfig + ", '', " + IdTipoConfiguracao + ", '',"
+               + IdConfig + ", '', " + TipoConfiguracao + ", '',"
                + NumeroSql(idTerminal) + ", 'ModCom01', 0," + ContaUsuario.ToString() + ",0";
 
         WSLog.saveLOG("Operacao_Transmitir_Perfil sQry 4 = " + sQry);
@@ -575,23 +571,23 @@ public partial class IASWS : WebService
                     // 6.
                     if (objOSS.dr[0].ToString() == "0")
                     {
-                        strRetorno = Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 4);
+                        strRetorno = Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 4);
                     }
                     else
                     {
-                        strRetorno = Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 0);
+                        strRetorno = Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 0);
                     }
                 }
                 else
                 {
-                    strRetorno = Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 2);
+                    strRetorno = Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 2);
                 }
                 objOSS.Dispose();
             }
             catch (System.Exception e)
             {
                 WSLog.saveLOG("Operacao_Transmitir_Perfil Erro 4 = " + e.Message);
-                strRetorno = Status_Transmitir_Perfil(idTerminal, IdTipoConfiguracao, 6);
+                strRetorno = Status_Transmitir_Perfil(idTerminal, TipoConfiguracao, 6);
             }
         }
 

@@ -98,7 +98,7 @@ using System.Security.Policy;
             if (returnTeleco != "")
                 return returnTeleco;
 
-            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "71").ToString();
+            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "71");
             WSLog.GravaLog(2, "Fim");
             return ret;
         }
@@ -121,7 +121,7 @@ using System.Security.Policy;
 
             if (returnTeleco != "")
                 return returnTeleco;
-            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "72").ToString();
+            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "72");
             WSLog.GravaLog(2, "Fim");
             return ret;
 
@@ -145,7 +145,7 @@ using System.Security.Policy;
             if (returnTeleco != "")
                 return returnTeleco;
 
-            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "73").ToString();
+            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "73");
             WSLog.GravaLog(2, "Fim");
             return ret;
         }
@@ -202,7 +202,7 @@ using System.Security.Policy;
             if (!long.TryParse(idVeiculo, out idVeiculoNum))
                 return cRetorno.MontaRetorno("203");
             string IdOperacao = "36";
-            String comando = ("execute spCmdAvulso '" + IdOperacao.ToString() + "', " + idVeiculoNum + ", '" + MR_Origem + "',  0,  " + idUsuarioMR.ToString()+", 'E4,1,0', '65,"+idOperacaoRemota.Length.ToString()+","+idOperacaoRemota+"' ");
+            String comando = ("execute spCmdAvulso '" + IdOperacao + "', " + idVeiculoNum + ", '" + MR_Origem + "',  0,  " + idUsuarioMR.ToString()+", 'E4,1,0', '65,"+idOperacaoRemota.Length.ToString()+","+idOperacaoRemota+"' ");
             WSLog.saveLOG("EnviaComandoAutorizar comando=" + comando);
             int xRet = -1;
             UtilsRoot.OSS oss = new UtilsRoot.OSS(comando, "dbZalnoNo");
@@ -246,7 +246,7 @@ using System.Security.Policy;
             if (returnTeleco != "")
                 return returnTeleco;
 
-            string ret = EnviaComandoPedidoHistorico(idVeiculo, idAutenticado, idOperacaoRemota.ToString()).ToString();
+            string ret = EnviaComandoPedidoHistorico(idVeiculo, idAutenticado, idOperacaoRemota.ToString());
                 WSLog.GravaLog(2, "PedeHistorico Fim");
             return ret;
         }
@@ -270,7 +270,7 @@ using System.Security.Policy;
             if (returnTeleco != "")
                 return returnTeleco;
 
-            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "64").ToString();
+            string ret = EnviaComandoSimples(idVeiculo, idAutenticado, "64");
             WSLog.GravaLog(2, "Fim");
             return ret;
         }
@@ -282,7 +282,7 @@ using System.Security.Policy;
             long idVeiculoNum;
             if (!long.TryParse(idVeiculo, out idVeiculoNum))
                 return cRetorno.MontaRetorno("203");
-            String comando = ("execute spCmdPersonalizados " + idVeiculoNum + ", '" + MR_Origem + "',  0, " +IdFuncProg.ToString()+ ", '"+(DescricaoFuncProg ?? "").Replace("'", "''") +"',  "+idUsuarioMR);
+            String comando = ("execute spCmdPersonalizados " + idVeiculoNum + ", '" + MR_Origem + "',  0, " +IdFuncProg+ ", '"+(DescricaoFuncProg ?? "").Replace("'", "''") +"',  "+idUsuarioMR);
             WSLog.saveLOG("ComandoPersonalizado comando=" + comando);
             int xRet = -1;
             UtilsRoot.OSS oss = new UtilsRoot.OSS(comando, "dbZalnoNo");
@@ -326,7 +326,7 @@ using System.Security.Policy;
             if (returnTeleco != "")
                 return returnTeleco;
 
-            string ret = ComandoPersonalizado(idVeiculo, idAutenticado, idFuncaoProgramavel.ToString(),DescricaoFuncProg).ToString();
+            string ret = ComandoPersonalizado(idVeiculo, idAutenticado, idFuncaoProgramavel.ToString(),DescricaoFuncProg);
             WSLog.GravaLog(2, "Fim");
             return ret;
         }

@@ -455,38 +455,38 @@ namespace UtilsRoot {
 				//Alarmes
 				iAux = Hex2Int(ValToken);
 				sResult = sResult + "<AlarmesHyundai> ";
-				sResult = sResult + "<NivelBaixoLiqRefr> " + ((int)(iAux & 0x1)).ToString() + " </NivelBaixoLiqRefr>";
+				sResult = sResult + "<NivelBaixoLiqRefr> " + (iAux & 0x1).ToString() + " </NivelBaixoLiqRefr>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<EngineCheck> " + ((int)(iAux & 0x1)).ToString() + " </EngineCheck>";
+				sResult = sResult + "<EngineCheck> " + (iAux & 0x1).ToString() + " </EngineCheck>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<PressaoAltaOleoMotor> " + ((int)(iAux & 0x1)).ToString() + " </PressaoAltaOleoMotor>";
+				sResult = sResult + "<PressaoAltaOleoMotor> " + (iAux & 0x1).ToString() + " </PressaoAltaOleoMotor>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<OleoHidrTempAlta> " + ((int)(iAux & 0x1)).ToString() + " </OleoHidrTempAlta>";
+				sResult = sResult + "<OleoHidrTempAlta> " + (iAux & 0x1).ToString() + " </OleoHidrTempAlta>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<LiqRefrSuperAquec> " + ((int)(iAux & 0x1)).ToString() + " </LiqRefrSuperAquec>";
+				sResult = sResult + "<LiqRefrSuperAquec> " + (iAux & 0x1).ToString() + " </LiqRefrSuperAquec>";
 				iAux = iAux >> 1;
 				sResult = sResult + " </AlarmesHyundai> ";
 				//Eventos
 				sResult = sResult + "<EventosHyundai> ";
-				sResult = sResult + "<ModoPotencia> " + ((int)(iAux & 0x3)).ToString() + " </ModoPotencia>";
+				sResult = sResult + "<ModoPotencia> " + (iAux & 0x3).ToString() + " </ModoPotencia>";
 				iAux = iAux >> 3;
-				sResult = sResult + "<ModoUsuario> " + ((int)(iAux & 0x3)).ToString() + " </ModoUsuario>";
+				sResult = sResult + "<ModoUsuario> " + (iAux & 0x3).ToString() + " </ModoUsuario>";
 				sResult = sResult + " </EventosHyundai> ";
 
 			} else if (Evento == Constantes.EVT_FALHA_MOTOR_HYUNDAI) {
 				//Falha Motor FEEC4 - J1939
-				iAux = Hex2Int(ValToken.Substring((18), 2));
+				iAux = Hex2Int(ValToken.Substring(18, 2));
 				sResult = sResult + "<FalhaMotorHyundai> ";
-				sResult = sResult + "<Ativo0> " + ((int)(iAux & 0x1)).ToString() + " </Ativo0>";
+				sResult = sResult + "<Ativo0> " + (iAux & 0x1).ToString() + " </Ativo0>";
 				iAux = iAux >> 1;
 				int SPN0_2;
 				int SPN0_1;
 				int SPN0_0;
 				int SPN0_;
 				int FMI0;
-				SPN0_2 = Hex2Int(ValToken.Substring((12), 2));
-				SPN0_1 = Hex2Int(ValToken.Substring((14), 2));
-				SPN0_0 = Hex2Int(ValToken.Substring((16), 2));
+				SPN0_2 = Hex2Int(ValToken.Substring(12, 2));
+				SPN0_1 = Hex2Int(ValToken.Substring(14, 2));
+				SPN0_0 = Hex2Int(ValToken.Substring(16, 2));
 				// Each fault packs three bytes. The top 3 bits of the first byte become SPN bits
 				// 16-18, and its low 5 bits are the FMI. Example: "E12345" gives SPN 0x72345 and
 				// FMI 0x01.
@@ -494,29 +494,29 @@ namespace UtilsRoot {
 				FMI0 = (SPN0_2 & 0x1F);
 				sResult = sResult + "<SPN0> " + IntToHex(SPN0_, 5) + " </SPN0>";
 				sResult = sResult + "<FMI0> " + IntToHex(FMI0, 2) + " </FMI0>";
-				sResult = sResult + "<Ativo1> " + ((int)(iAux & 0x1)).ToString() + " </Ativo1>";
+				sResult = sResult + "<Ativo1> " + (iAux & 0x1).ToString() + " </Ativo1>";
 				iAux = iAux >> 1;
 				int SPN1_2;
 				int SPN1_1;
 				int SPN1_0;
 				int SPN1_;
 				int FMI1;
-				SPN1_2 = Hex2Int(ValToken.Substring((6), 2));
-				SPN1_1 = Hex2Int(ValToken.Substring((8), 2));
-				SPN1_0 = Hex2Int(ValToken.Substring((10), 2));
+				SPN1_2 = Hex2Int(ValToken.Substring(6, 2));
+				SPN1_1 = Hex2Int(ValToken.Substring(8, 2));
+				SPN1_0 = Hex2Int(ValToken.Substring(10, 2));
 				SPN1_ = ((SPN1_2 >> 5) << 16) | (SPN1_1 << 8) | SPN1_0;
 				FMI1 = (SPN1_2 & 0x1F);
 				sResult = sResult + "<SPN1> " + IntToHex(SPN1_, 5) + " </SPN1>";
 				sResult = sResult + "<FMI1> " + IntToHex(FMI1, 2) + " </FMI1>";
-				sResult = sResult + "<Ativo2> " + ((int)(iAux & 0x1)).ToString() + " </Ativo2>";
+				sResult = sResult + "<Ativo2> " + (iAux & 0x1).ToString() + " </Ativo2>";
 				int SPN2_2;
 				int SPN2_1;
 				int SPN2_0;
 				int SPN2_;
 				int FMI2;
-				SPN2_2 = Hex2Int(ValToken.Substring((0), 2));
-				SPN2_1 = Hex2Int(ValToken.Substring((2), 2));
-				SPN2_0 = Hex2Int(ValToken.Substring((4), 2));
+				SPN2_2 = Hex2Int(ValToken.Substring(0, 2));
+				SPN2_1 = Hex2Int(ValToken.Substring(2, 2));
+				SPN2_0 = Hex2Int(ValToken.Substring(4, 2));
 				SPN2_ = ((SPN2_2 >> 5) << 16) | (SPN2_1 << 8) | SPN2_0;
 				FMI2 = (SPN2_2 & 0x1F);
 				sResult = sResult + "<SPN2> " + IntToHex(SPN2_, 5) + " </SPN2>";
@@ -536,54 +536,54 @@ namespace UtilsRoot {
 
 			} else if (Evento == Constantes.EVT_INFO_PERIO_HYUNDAI) {
 				//Alarmes
-				iAux = Hex2Int(ValToken.Substring((28), 4));
+				iAux = Hex2Int(ValToken.Substring(28, 4));
 				sResult = sResult + "<AlarmesHyundai> ";
-				sResult = sResult + "<NivelBaixoLiqRefr> " + ((int)(iAux & 0x1)).ToString() + " </NivelBaixoLiqRefr>";
+				sResult = sResult + "<NivelBaixoLiqRefr> " + (iAux & 0x1).ToString() + " </NivelBaixoLiqRefr>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<EngineCheck> " + ((int)(iAux & 0x1)).ToString() + " </EngineCheck>";
+				sResult = sResult + "<EngineCheck> " + (iAux & 0x1).ToString() + " </EngineCheck>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<PressaoAltaOleoMotor> " + ((int)(iAux & 0x1)).ToString() + " </PressaoAltaOleoMotor>";
+				sResult = sResult + "<PressaoAltaOleoMotor> " + (iAux & 0x1).ToString() + " </PressaoAltaOleoMotor>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<OleoHidrTempAlta> " + ((int)(iAux & 0x1)).ToString() + " </OleoHidrTempAlta>";
+				sResult = sResult + "<OleoHidrTempAlta> " + (iAux & 0x1).ToString() + " </OleoHidrTempAlta>";
 				iAux = iAux >> 1;
-				sResult = sResult + "<LiqRefrSuperAquec> " + ((int)(iAux & 0x1)).ToString() + " </LiqRefrSuperAquec>";
+				sResult = sResult + "<LiqRefrSuperAquec> " + (iAux & 0x1).ToString() + " </LiqRefrSuperAquec>";
 				iAux = iAux >> 1;
 				sResult = sResult + " </AlarmesHyundai> ";
 				//Eventos
 				sResult = sResult + "<EventosHyundai> ";
-				sResult = sResult + "<ModoPotencia> " + ((int)(iAux & 0x3)).ToString() + " </ModoPotencia>";
+				sResult = sResult + "<ModoPotencia> " + (iAux & 0x3).ToString() + " </ModoPotencia>";
 				iAux = iAux >> 3;
-				sResult = sResult + "<ModoUsuario> " + ((int)(iAux & 0x3)).ToString() + " </ModoUsuario>";
+				sResult = sResult + "<ModoUsuario> " + (iAux & 0x3).ToString() + " </ModoUsuario>";
 				sResult = sResult + " </EventosHyundai> ";
 				sResult = sResult + " <InfoPeriodicasHyundai> ";
-				iAux = Hex2Int(ValToken.Substring((28), 2));
+				iAux = Hex2Int(ValToken.Substring(28, 2));
 				iAux = iAux >> 2;
 				// The fuel level is bits 2-5 scaled so that 12 reads as 100. Example: 6 gives 50.
 				// Values 13-15 exceed 100.
 				sResult = sResult + "<NivelCombustivel> " + ((int)(((iAux & 0xF) * 100) / 12.0f)).ToString() + " </NivelCombustivel> ";
 				iAux = iAux >> 4;
-				sResult = sResult + "<ComunicacaoCLP> " + ((int)((iAux & 0x1))).ToString() + " </ComunicacaoCLP> ";
-				iEficiencia = Hex2Int(ValToken.Substring((24), 4));
+				sResult = sResult + "<ComunicacaoCLP> " + (iAux & 0x1).ToString() + " </ComunicacaoCLP> ";
+				iEficiencia = Hex2Int(ValToken.Substring(24, 4));
 				// 0xFFFF in the efficiency field marks it absent. It suppresses the efficiency tag
 				// and all three time counters as well.
 				if(iEficiencia != 0xFFFF) {
                    	sResult = sResult + "<Eficiencia> " + iEficiencia.ToString() + " </Eficiencia> ";
                 }
-				iAux = Hex2Int(ValToken.Substring((20), 4));
-				sResult = sResult + "<Horimetro> " + ((int)(iAux & 0xFFFF)).ToString() + " </Horimetro> ";
-				iAux = Hex2Int(ValToken.Substring((14), 6));
+				iAux = Hex2Int(ValToken.Substring(20, 4));
+				sResult = sResult + "<Horimetro> " + (iAux & 0xFFFF).ToString() + " </Horimetro> ";
+				iAux = Hex2Int(ValToken.Substring(14, 6));
 				if(iEficiencia != 0xFFFF) {
-					sResult = sResult + "<TempoPotenciaH> " + ((int)(iAux & 0xFFFFFF)).ToString() + " </TempoPotenciaH> ";
+					sResult = sResult + "<TempoPotenciaH> " + (iAux & 0xFFFFFF).ToString() + " </TempoPotenciaH> ";
                 }
-                iAux = Hex2Int(ValToken.Substring((8), 6));
+                iAux = Hex2Int(ValToken.Substring(8, 6));
                 if(iEficiencia != 0xFFFF) {
-					sResult = sResult + "<TempoPotenciaS> " + ((int)(iAux & 0xFFFFFF)).ToString() + " </TempoPotenciaS> ";
+					sResult = sResult + "<TempoPotenciaS> " + (iAux & 0xFFFFFF).ToString() + " </TempoPotenciaS> ";
                 }
-                iAux = Hex2Int(ValToken.Substring((2), 6));
+                iAux = Hex2Int(ValToken.Substring(2, 6));
                 if(iEficiencia != 0xFFFF) {
-					sResult = sResult + "<TempoUsuarioM> " + ((int)(iAux & 0xFFFFFF)).ToString() + " </TempoUsuarioM> ";
+					sResult = sResult + "<TempoUsuarioM> " + (iAux & 0xFFFFFF).ToString() + " </TempoUsuarioM> ";
                 }
-				iAux = Hex2Int(ValToken.Substring((0), 2));
+				iAux = Hex2Int(ValToken.Substring(0, 2));
 				// Signal strength is the low 5 bits scaled so that 31 reads as 100. Example: 15
 				// gives 48.
 				sResult = sResult + "<SinalGSM> " + ((int)(((iAux & 0x1F) * 100) / 31.0f)).ToString() + " </SinalGSM> ";
@@ -859,8 +859,7 @@ namespace UtilsRoot {
 			try
 			{
 				if(conexao.dr.Read()) {
-					Object ooo = conexao.dr["PtoRef"];
-					XMLResult = ooo.ToString();
+					XMLResult = conexao.dr["PtoRef"].ToString();
 				}
 			}
 			catch(Exception exc) {
@@ -1027,7 +1026,7 @@ namespace UtilsRoot {
 			// division is dropped.
 			fResult = (iHex + 92048400) / 3600.0; // + (horas do fuso horario 6 -> 3.6.2006) e /2
 			DateTime hr;
-			hr = new DateTime((System.Int64) ((int)fResult));
+			hr = new DateTime((int)fResult);
 			
 			return hr.ToString();
 		}
@@ -1081,7 +1080,7 @@ namespace UtilsRoot {
 			double fResult;
 			fResult = (Hex + 92048400) / 3600.0; // + (horas do fuso horario 6 -> 3.6.2006) e /2
 			DateTime hr;
-			hr = new DateTime((System.Int64) ((int)fResult));
+			hr = new DateTime((int)fResult);
 			
 			return hr.ToString();
 		}
@@ -1425,8 +1424,7 @@ namespace UtilsRoot {
 									if("TEMPERATURA1,TEMPERATURA2,TEMPERATURA3,TEMPERATURA4,TEMPERATURA5".IndexOf(Modulo_PortaIdentificador) >= 0){
 										try {
 									Temperatura = float.Parse(Retorno) / 10;
-									string TemperaturaStr = Temperatura.ToString();
-									Retorno = TemperaturaStr;
+									Retorno = Temperatura.ToString();
 								  } catch(Exception) {
 										}
 									}
@@ -1734,9 +1732,9 @@ namespace UtilsRoot {
 							// An 8-character complement keeps its byte at characters 6-7, and a
 							// longer one at 14-15. Bit 7 is reported inverted as TipoMsg, and the
 							// low 7 bits are the arrival sequence.
-							TipoMsgReturn = Hex2Int(process.Substring((iif((process.TrimEnd().Length == 8), 6, 14)), 2)) & 0x80;	// 128
+							TipoMsgReturn = Hex2Int(process.Substring(iif(process.TrimEnd().Length == 8, 6, 14), 2)) & 0x80;	// 128
 							TipoMsgReturn >>= 7;
-							SequenciaChegada = Hex2Int(process.Substring((iif((process.TrimEnd().Length == 8), 6, 14)), 2)) & 0x7F;	// 127
+							SequenciaChegada = Hex2Int(process.Substring(iif(process.TrimEnd().Length == 8, 6, 14), 2)) & 0x7F;	// 127
 							if(TipoMsgReturn == 0)	{
 								resultado = resultado + " <TipoMsg> 1 </TipoMsg>";
 							} else if(TipoMsgReturn == 1) {
@@ -1747,7 +1745,7 @@ namespace UtilsRoot {
 							resultado = resultado + " <SequenciaChegada> " + SequenciaChegada.ToString() + " </SequenciaChegada>";
 
 							if(CodMsg == Constantes.EVT_ELP_SAIDA) {
-								i = Hex2Int(process.Substring((iif((process.TrimEnd().Length == 8), 4, 12)) , 2));
+								i = Hex2Int(process.Substring(iif(process.TrimEnd().Length == 8, 4, 12), 2));
 								SequenciaSaida = i;
 								resultado = resultado + " <SequenciaSaida> " + SequenciaSaida.ToString() + " </SequenciaSaida>";
 							}
@@ -1760,10 +1758,8 @@ namespace UtilsRoot {
             			try {
             			    // The last two characters are the message type and the two before them
             			    // the confirmation id. Example: "...0A03" gives type 3 and id 10.
-            			    string global_xml = process.Substring((process.Length - 2)).Substring(0,2);
-            				TipoMensagem = Hex2Int(global_xml);
-            				string global_xml1 = process.Substring((process.Length - 4)).Substring(0,2);
-            				IdMsgConfirmacao = Hex2Int(global_xml1);
+            			    TipoMensagem = Hex2Int(process.Substring(process.Length - 2).Substring(0,2));
+            				IdMsgConfirmacao = Hex2Int(process.Substring(process.Length - 4).Substring(0,2));
             				resultado = resultado + " <TipoMensagem> " + TipoMensagem.ToString() + " </TipoMensagem>";
             				resultado = resultado + " <IdMsgConfirmacao> " + IdMsgConfirmacao.ToString() + " </IdMsgConfirmacao>";
             				WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento[RECEPCAO_OK=169] para IdTerminal ["+IdTerminal.ToString()+"] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1774,10 +1770,8 @@ namespace UtilsRoot {
             			break;
 					case Constantes.EVT_TIMEOUT_RECEPCAO:
             			try {
-            			    string global_xml2 = process.Substring((process.Length - 2)).Substring(0,2);
-            				TipoMensagem = Hex2Int(global_xml2);
-            				string global_xml3 = process.Substring((process.Length - 4)).Substring(0,2);
-            				IdMsgConfirmacao = Hex2Int(global_xml3);
+            			    TipoMensagem = Hex2Int(process.Substring(process.Length - 2).Substring(0,2));
+            				IdMsgConfirmacao = Hex2Int(process.Substring(process.Length - 4).Substring(0,2));
             				resultado = resultado + " <TipoMensagem> " + TipoMensagem.ToString() + " </TipoMensagem>";
             				resultado = resultado + " <IdMsgConfirmacao> " + IdMsgConfirmacao.ToString() + " </IdMsgConfirmacao>";
             				WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento[RECEPCAO_OK=178] para IdTerminal ["+IdTerminal.ToString()+"] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1788,10 +1782,8 @@ namespace UtilsRoot {
             			break;
 					case Constantes.EVT_FALHA_PROCESSAMENTO:
             			try {
-            		        string global_xml4 = process.Substring((process.Length - 2)).Substring(0,2);
-            				TipoMensagem = Hex2Int(global_xml4);
-            				string global_xml5 = process.Substring((process.Length - 4)).Substring(0,2);
-            				IdMsgConfirmacao = Hex2Int(global_xml5);
+            		        TipoMensagem = Hex2Int(process.Substring(process.Length - 2).Substring(0,2));
+            				IdMsgConfirmacao = Hex2Int(process.Substring(process.Length - 4).Substring(0,2));
             				resultado = resultado + " <TipoMensagem> " + TipoMensagem.ToString() + " </TipoMensagem>";
             				resultado = resultado + " <IdMsgConfirmacao> " + IdMsgConfirmacao.ToString() + " </IdMsgConfirmacao>";
             				WSLog.saveLOG("TFPrincipal.Post2XML Recebido TeleEvento Logistico[0x95] Evento[FALHA_PROCESSAMENTO=179] para IdTerminal [" + IdTerminal.ToString() + "] TipoMensagem[" + TipoMensagem.ToString() + "] IdMsgConfirmacao[" + IdMsgConfirmacao.ToString() + "]");
@@ -1962,7 +1954,7 @@ namespace UtilsRoot {
 		/// <returns>string</returns>
         public static string PackXMLTeleEvento(string Evento, string NumSeq, ref bool Continua, int TempoLocalizacao) {
 		// monta post XML de Telelevento
-			WSLog.saveLOG2("PackXMLTeleEvento NumSeq=" + NumSeq.ToString() + "Evento=" + Evento);
+			WSLog.saveLOG2("PackXMLTeleEvento NumSeq=" + NumSeq + "Evento=" + Evento);
 			
 			string aux = "";		//montagem final do post para o aplicativo desktop
 			aux = aux + " <TeleEvento> ";
@@ -2250,13 +2242,13 @@ namespace UtilsRoot {
 		{
 			// monta post XML de Telelevento p/ prepará-lo p/ salvar no BD
 				string aux = "";
-				WSLog.saveLOG2("PackXMLTeleEventoCtrl NumSeq=" + NumSeq.ToString() + "Evento=" + Evento);
+				WSLog.saveLOG2("PackXMLTeleEventoCtrl NumSeq=" + NumSeq + "Evento=" + Evento);
 				string resultado1 = "";
 
 				// Posts starting with "02" are counted as errors and give an empty result.
 				if(Evento.Substring(0, 2) == "02") { // binario
 					// preve recebimento indevido de evento q nao seja do item 4.3
-					WSLog.saveLOG("PackXMLTeleEventoCtrl Erro=Evento binario NumSeq=" + NumSeq.ToString() + "Evento=" + Evento);
+					WSLog.saveLOG("PackXMLTeleEventoCtrl Erro=Evento binario NumSeq=" + NumSeq + "Evento=" + Evento);
 					qtdEventosErro++;
 					return resultado1;
 				}
@@ -2272,7 +2264,7 @@ namespace UtilsRoot {
 				catch(Exception exc) {
 					qtdEventosErro++;
 					resultado1 = "";
-					WSLog.saveLOG("PackXMLTeleEventoCtrl Erro=" + exc.Message + " NumSeq=" + NumSeq.ToString() + "Evento=" + Evento);
+					WSLog.saveLOG("PackXMLTeleEventoCtrl Erro=" + exc.Message + " NumSeq=" + NumSeq + "Evento=" + Evento);
 				}
 
 				// An empty event body drops the whole fragment, including the sequence header
@@ -2290,7 +2282,7 @@ namespace UtilsRoot {
 		static public string PackXMLTeleEventoCtrlImport(string Evento, string NumSeq)
 		{		
 			// monta post XML de Telelevento p/ prepará-lo p/ salvar no BD
-			WSLog.saveLOG2("PackXMLTeleEventoCtrl NumSeq=" + NumSeq.ToString() + "Evento=" + Evento);
+			WSLog.saveLOG2("PackXMLTeleEventoCtrl NumSeq=" + NumSeq + "Evento=" + Evento);
 			string resultado1 = "";
 			resultado1 += " <TeleEvento> ";
 			resultado1 = resultado1 + "<NumeroSequenciaCtrlImport>" + NumSeq + "</NumeroSequenciaCtrlImport>";

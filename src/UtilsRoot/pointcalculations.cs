@@ -81,9 +81,7 @@ namespace UtilsRoot
                     WSLog.saveLOG("Erro acertando referencia y =" + y.ToString() + " referencia=" + str_ini);
                     try
                     {
-                        string str2 = str.Remove(i, 1);
-                        string str3 = str2.Insert(i, " ");
-                        str = str3;
+                        str = str.Remove(i, 1).Insert(i, " ");
                     }
                     catch
                     {

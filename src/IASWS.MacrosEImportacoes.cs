@@ -56,9 +56,9 @@ public partial class IASWS : System.Web.Services.WebService{
         WSLog.GravaLog(2, "Inicio");
         WSLog.saveLOG("configuraMensagemFormatada Inicio XML NS=[" + sNSXML +  "] XML Campos=[" + sMFCamposXML + "]");
 
-        int p_tipoRetorno=VerificaUsuario(Usuario, Senha);
+        int idUsuarioMR=VerificaUsuario(Usuario, Senha);
 
-        if (p_tipoRetorno == -1)
+        if (idUsuarioMR == -1)
         {
                 return cRetorno.MontaRetorno("-200");
         }
@@ -197,9 +197,9 @@ public partial class IASWS : System.Web.Services.WebService{
         WSLog.GravaLog(2, "Inicio");
         WSLog.saveLOG("AssociaMensagemFormatada Inicio XML NS=[" + sNSXML + "]");
 
-        int p_tipoRetorno = VerificaUsuario(Usuario, Senha);
+        int idUsuarioMR = VerificaUsuario(Usuario, Senha);
 
-        if (p_tipoRetorno == -1)
+        if (idUsuarioMR == -1)
         {
             return cRetorno.MontaRetorno("-200");
         }
@@ -260,7 +260,7 @@ public partial class IASWS : System.Web.Services.WebService{
                                                     rID,
                                                     DBGen.INSERE_MF_Cmd(
                                                         0, rID, pOrigem,
-                                                        DesabilitaGPRS, p_tipoRetorno, 0)));
+                                                        DesabilitaGPRS, idUsuarioMR, 0)));
                 }
                 else
                 {
@@ -313,25 +313,25 @@ public partial class IASWS : System.Web.Services.WebService{
 
     public bool ObtemDadosEnvioTeleComando(string NewCodMsg, int pIdTerminal, ref int DesabilitaGPRS, ref bool ModoSleep)
     {
-        int CmdGPRS, tecnologia, tipocom, StatusBatSolar;
+        int tecnologia, tipoComunicacao, modelo, StatusBatSolar;
         string Versao = "";
         bool retorno = true;
         DesabilitaGPRS = 0;
-        CmdGPRS = -1;
+        tecnologia = -1;
         ModoSleep = false;
         
 
         StatusBatSolar = -1;
-        tecnologia = 0;
-        tipocom = 0;
-        ObtemDetalhesRastreador(pIdTerminal, ref tecnologia, ref tipocom, ref Versao, ref CmdGPRS, ref StatusBatSolar);
+        tipoComunicacao = 0;
+        modelo = 0;
+        ObtemDetalhesRastreador(pIdTerminal, ref tipoComunicacao, ref modelo, ref Versao, ref tecnologia, ref StatusBatSolar);
 
         bool v_CmdsAceitosIridium = DBGen.PermitidoEnviarViaDPlus(NewCodMsg) ||
-                                    (IsSateliteIridiumMsgLivre(tipocom, Versao) && (NewCodMsg.Equals("13") || NewCodMsg.Equals("6B"))) ||
-                                    (IsSateliteIridiumObvarix(tipocom, Versao) && NewCodMsg.Equals(Constantes.MSG_PreencheFormulario)) ||
+                                    (IsSateliteIridiumMsgLivre(modelo, Versao) && (NewCodMsg.Equals("13") || NewCodMsg.Equals("6B"))) ||
+                                    (IsSateliteIridiumObvarix(modelo, Versao) && NewCodMsg.Equals(Constantes.MSG_PreencheFormulario)) ||
                                     (NewCodMsg.Equals(Constantes.MSG_ACORDAR)) || NewCodMsg.Equals("11");             
 
-        if (tecnologia == 6)
+        if (tipoComunicacao == 6)
         {
 
             if (DBGen.RastreadorEmModoEconomia(pIdTerminal) && !(NewCodMsg.Equals(Constantes.MSG_ACORDAR)) && !(NewCodMsg.Equals("11")))
@@ -637,9 +637,9 @@ public partial class IASWS : System.Web.Services.WebService{
         string sRetorno = "";
         WSLog.saveLOG("Operacao_SolicitaListaPerfilConfiguracao Inicio");
 
-        int p_tipoRetorno = VerificaUsuario(Usuario, Senha);
+        int idUsuarioMR = VerificaUsuario(Usuario, Senha);
 
-        if (p_tipoRetorno == -1)
+        if (idUsuarioMR == -1)
         {
             return cRetorno.MontaRetorno("-200");
         }
@@ -704,9 +704,9 @@ public partial class IASWS : System.Web.Services.WebService{
         string sRetorno = "";
         WSLog.saveLOG("Operacao_SolicitaListaOperacoes Inicio");
 
-        int p_tipoRetorno = VerificaUsuario(Usuario, Senha);
+        int idUsuarioMR = VerificaUsuario(Usuario, Senha);
 
-        if (p_tipoRetorno == -1)
+        if (idUsuarioMR == -1)
         {
             return cRetorno.MontaRetorno("-200");
         }
@@ -817,9 +817,9 @@ public partial class IASWS : System.Web.Services.WebService{
         string pOrigem = System.Web.Configuration.WebConfigurationManager.AppSettings["MR_ORIGEM"].ToString();
         WSLog.saveLOG("Operacao_Transmitir Inicio");
 
-        int p_tipoRetorno = VerificaUsuario(Usuario, Senha);
+        int idUsuarioMR = VerificaUsuario(Usuario, Senha);
 
-        if (p_tipoRetorno == -1)
+        if (idUsuarioMR == -1)
         {
             return cRetorno.MontaRetorno("-200");
         }

@@ -273,9 +273,9 @@ public partial class IASWS : WebService
 
     }
 
-    private string Status_Associar_Operacao(string IdTerminal, string IdOperacao, int StrAssociacao)
+    private string Status_Associar_Operacao(string IdTerminal, string IdOperacao, int StsAssociacao)
     {
-        return " <IdOperacao> " + IdOperacao + " </IdOperacao> <IdTerminal> " + IdTerminal + " </IdTerminal> <StsAssociacao> " + StrAssociacao + " </StsAssociacao>";
+        return " <IdOperacao> " + IdOperacao + " </IdOperacao> <IdTerminal> " + IdTerminal + " </IdTerminal> <StsAssociacao> " + StsAssociacao + " </StsAssociacao>";
     }
 
     [WebMethod(Description = "Operacao_Associar_Perfil")]
@@ -426,12 +426,12 @@ public partial class IASWS : WebService
 
   
 
-    public string Status_Associar_Perfil(string IdTerminal, string IdConfig, string IdOpcao, string StrAssociacao)
+    public string Status_Associar_Perfil(string IdTerminal, string IdConfig, string IdOpcao, string StsAssociacao)
     {
         return " <IdTerminal> " + IdTerminal +
                " </IdTerminal> <IdPerfilConfiguracao>" + IdConfig +
                "</IdPerfilConfiguracao> <TipoConfiguracao>" + IdOpcao +
-               "</TipoConfiguracao> <StsAssociacao>" + StrAssociacao + "</StsAssociacao>";
+               "</TipoConfiguracao> <StsAssociacao>" + StsAssociacao + "</StsAssociacao>";
     }
 
     /**************************************Operacao_Transmitir_Perfil*/
@@ -598,9 +598,9 @@ public partial class IASWS : WebService
     }
 
 
-    public string Status_Transmitir_Perfil(string IdTerminal, int IdOpcao, int StrTransmissao)
+    public string Status_Transmitir_Perfil(string IdTerminal, int IdOpcao, int StsTransmissao)
     {
-        return " <IdTerminal> " + IdTerminal + " </IdTerminal> <TipoConfiguracao>" + IdOpcao + "</TipoConfiguracao> <StsTransmissao>" + StrTransmissao + "</StsTransmissao>";
+        return " <IdTerminal> " + IdTerminal + " </IdTerminal> <TipoConfiguracao>" + IdOpcao + "</TipoConfiguracao> <StsTransmissao>" + StsTransmissao + "</StsTransmissao>";
     }
 
     [WebMethod(Description = "Transicoes_SolicitaListaTabelas")]
@@ -911,9 +911,9 @@ public partial class IASWS : WebService
     }
 
 
-    public string Status_EnviaConfiguracao(string IdTerminal, int IdModTransicao, int StrTransmissao)
+    public string Status_EnviaConfiguracao(string IdTerminal, int IdModTransicao, int StsTransmissao)
     {
-        return " <IdTerminal> " + IdTerminal + " </IdTerminal> <TipoConfiguracao>" + IdModTransicao + "</TipoConfiguracao> <StsTransmissao>" + StrTransmissao + "</StsTransmissao>";
+        return " <IdTerminal> " + IdTerminal + " </IdTerminal> <TipoConfiguracao>" + IdModTransicao + "</TipoConfiguracao> <StsTransmissao>" + StsTransmissao + "</StsTransmissao>";
     }
 
     private static string NumeroSql(string valor)

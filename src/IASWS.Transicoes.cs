@@ -22,8 +22,8 @@ using System.Security.Policy;
                 return cRetorno.MontaRetorno("-202");
             }
             WSLog.GravaLog(2, "Inicio");
-            Int32 iResultado = 0;
-            bool bResultado = false;
+            Int32 DesabilitaGPRS = 0;
+            bool bModoSleepOn = false;
             Int32 idAutenticado = VerificaUsuario(Usuario, Senha);
             if (idAutenticado == -1)
                 return cRetorno.MontaRetorno("-200");
@@ -52,7 +52,7 @@ using System.Security.Policy;
 
 
 
-            if (ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, int.Parse(IdTerminal), ref iResultado, ref bResultado))
+            if (ObtemDadosEnvioTeleComando(Constantes.MSG_ConfMacros, int.Parse(IdTerminal), ref DesabilitaGPRS, ref bModoSleepOn))
             {
                 if (verificar_consistencias(IdTerminal, IdModTransicao) == "0")
                 {

@@ -42,26 +42,26 @@ public partial class IASWS : System.Web.Services.WebService
         }
 
         string Cmd = "";
-        string sCSB = "";
+        string sStatusCmd = "";
         string sRes = "";
         string sRetOrigem = "";
         // Msg
         string sMsg = "";
         string sXMLStatusVeic = "0";
-        int oTerminal = 0;
-        bool bRdBl = false;
-        int oIDMRec;
+        int DesabilitaGPRS = 0;
+        bool bModoSleepOn = false;
+        int iIDMsgPreDef;
 
         // The checks below form a chain. sRetOrigem stays empty while every input is valid, and
         // each later check runs only while it is still empty, so the first error found is the one
         // reported in StatusCmd.
-        if (!int.TryParse(sIDMsgPreDef, out oIDMRec))
+        if (!int.TryParse(sIDMsgPreDef, out iIDMsgPreDef))
         {
             sRetOrigem = "ERR_" + XMLGen.ERROR_INVALIDIDMSGPRE;
         }
-        // This runs even when the parse above failed. In that case oIDMRec is 0, and the error
+        // This runs even when the parse above failed. In that case iIDMsgPreDef is 0, and the error
         // already set in sRetOrigem decides the outcome, not this text.
-        string sMPD_Texto = DBGen.getMPD_Texto(oIDMRec);
+        string sMPD_Texto = DBGen.getMPD_Texto(iIDMsgPreDef);
         // An ID that parses but has no stored text is rejected with the same error as an ID that
         // does not parse.
         if (sRetOrigem.Length == 0 && sMPD_Texto.Length < 1)
@@ -113,29 +113,29 @@ public partial class IASWS : System.Web.Services.WebService
                 // three terminals sends 7, 8 and 9.
                 tsIDMsg++;
 
-                // When this returns false, no command is inserted for the terminal. bRdBl, set by
+                // When this returns false, no command is inserted for the terminal. bModoSleepOn, set by
                 // the call, decides which error code that terminal reports.
-                if (ObtemDadosEnvioTeleComando(UtilsRoot.Constantes.MSG_ConfMacros, terminal, ref oTerminal, ref bRdBl))
+                if (ObtemDadosEnvioTeleComando(UtilsRoot.Constantes.MSG_ConfMacros, terminal, ref DesabilitaGPRS, ref bModoSleepOn))
                 {
-                    sCSB = DBGen.INSERE_Cmd_Avulso(UtilsRoot.Constantes.MSG_MsgPreDefinida, id, terminal, oTerminal, Cmd, sMsg);
+                    sStatusCmd = DBGen.INSERE_Cmd_Avulso(UtilsRoot.Constantes.MSG_MsgPreDefinida, id, terminal, DesabilitaGPRS, Cmd, sMsg);
 
-                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, sCSB));
-                    UtilsRoot.WSLog.saveLOG("enviaMensagemPreDefinida sRes=" + sCSB);
+                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, sStatusCmd));
+                    UtilsRoot.WSLog.saveLOG("enviaMensagemPreDefinida sRes=" + sStatusCmd);
                     // Only a status containing "CMD_" gets a received-message row. The part after
                     // the first underscore is taken as the command ID. For example, "CMD_345"
                     // gives 345.
-                    if (sCSB.IndexOf("CMD_") > -1)
+                    if (sStatusCmd.IndexOf("CMD_") > -1)
                     {
                         UtilsRoot.WSLog.saveLOG("enviaMensagemPreDefinida vai chamar INSERE_MPD_Rec");
-                        DBGen.INSERE_MPD_Rec(int.Parse(sCSB.Split('_')[1]), sMPD_Texto, int.Parse(sConfLeit), int.Parse(sConfRec), -1);
+                        DBGen.INSERE_MPD_Rec(int.Parse(sStatusCmd.Split('_')[1]), sMPD_Texto, int.Parse(sConfLeit), int.Parse(sConfRec), -1);
                     }
                 }
                 else
                 {
-                    // Code 308 is used when bRdBl was set by ObtemDadosEnvioTeleComando, otherwise
+                    // Code 308 is used when bModoSleepOn was set by ObtemDadosEnvioTeleComando, otherwise
                     // 301. The status has the same shape as a successful entry, so clients parse
                     // both the same way.
-                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, ("ERR_" + (bRdBl ? UtilsRoot.Constantes.Erro_XML_Sleep : UtilsRoot.Constantes.Erro_XML_TGPRS))));
+                    sbStatusVeic.Append(string.Format("<Veiculo><idTerminal>{0}</idTerminal><Status>{1}</Status></Veiculo>", terminal, ("ERR_" + (bModoSleepOn ? UtilsRoot.Constantes.Erro_XML_Sleep : UtilsRoot.Constantes.Erro_XML_TGPRS))));
                 }
             }
 

@@ -211,7 +211,7 @@ public partial class IASWS : System.Web.Services.WebService
         {
         }
 
-        bool ValAux2 = true;
+        bool Continua = true;
         
         UtilsRoot.WSLog.saveLOG("ObtemEventos Inicio  UltimoSequencial=" + UltimoSequencial.ToString() + " UltimoSequencialCtrl=" + UltimoSequencialCtrl.ToString());
 
@@ -244,10 +244,10 @@ public partial class IASWS : System.Web.Services.WebService
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition (nolock) where NumSeq > " + UltimoSequencial.ToString() + " and CodMsg in (" + TELEEVT + ")  order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd); 
                     using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
-                    while (xOSSAux.dr.Read() && ValAux2 != false)
+                    while (xOSSAux.dr.Read() && Continua != false)
                     {
 
-                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao);
+                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref Continua, TempoLocalizacao);
                         qtdEventos++;
                     }
 
@@ -375,7 +375,7 @@ public partial class IASWS : System.Web.Services.WebService
         {
         }
 
-        bool ValAux2 = true;
+        bool Continua = true;
         UtilsRoot.WSLog.saveLOG("Inicio  UltimoSequencial=" + UltimoSequencial.ToString()  );
 
         try
@@ -399,9 +399,9 @@ public partial class IASWS : System.Web.Services.WebService
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition (nolock) where NumSeq > " + UltimoSequencial.ToString() + " order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd);
                     using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
-                    while (xOSSAux.dr.Read() && ValAux2 != false)
+                    while (xOSSAux.dr.Read() && Continua != false)
                     {
-                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao);
+                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref Continua, TempoLocalizacao);
                         qtdEventos++;
                     }
 
@@ -475,7 +475,7 @@ public partial class IASWS : System.Web.Services.WebService
         {
         }
 
-        bool ValAux2 = true;
+        bool Continua = true;
         UtilsRoot.WSLog.saveLOG("Inicio  ObtemEventosNormaisEvt UltimoSequencial=" + UltimoSequencial.ToString());
 
         try
@@ -499,9 +499,9 @@ public partial class IASWS : System.Web.Services.WebService
                     string sqlCmd = string.Format("select top " + QtdEventos + " NumSeq, Post from tEvtPostPartition  (nolock) where NumSeq > " + UltimoSequencial.ToString() + " and CodMsg in (" + TELEEVT + ")  order by NumSeq");
                     UtilsRoot.WSLog.saveLOG(sqlCmd); 
                     using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
-                    while (xOSSAux.dr.Read() && ValAux2 != false)
+                    while (xOSSAux.dr.Read() && Continua != false)
                     {
-                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao);
+                        Retorno += UtilsRoot.CProcessaEvento.PackXMLTeleEvento(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref Continua, TempoLocalizacao);
                         qtdEventos++;
                     }
 
@@ -521,7 +521,7 @@ public partial class IASWS : System.Web.Services.WebService
     }
 
 
-    private string ObtemDados(string QtdEventos, string Tabela, ref int UltimoSequencial, string TELEEVT, int TempoLocalizacao, ref int qtdEventosProcessados)
+    private string ObtemDados(string QtdEventos, string LetraTurno, ref int UltimoSequencial, string TELEEVT, int TempoLocalizacao, ref int qtdEventosProcessados)
     {
         int Itens = 0;
         int TotalItens = Int32.Parse(QtdEventos);
@@ -543,7 +543,7 @@ public partial class IASWS : System.Web.Services.WebService
         {
             Itens = 0;
 
-            bool ValAux2 = true;
+            bool Continua = true;
 
             string sqlCmd = "";
 
@@ -561,9 +561,9 @@ public partial class IASWS : System.Web.Services.WebService
 
             UtilsRoot.WSLog.saveLOG(sqlCmd);  
             using (OSS xOSSAux = new OSS(sqlCmd, "dbBase"))
-            while (xOSSAux.dr.Read() && ValAux2 != false)
+            while (xOSSAux.dr.Read() && Continua != false)
             {
-                Ret += UtilsRoot.CProcessaEvento.PackXMLTeleEventoCtrl(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref ValAux2, TempoLocalizacao, ref Itens, Formato);
+                Ret += UtilsRoot.CProcessaEvento.PackXMLTeleEventoCtrl(xOSSAux.dr["Post"].ToString(), xOSSAux.dr["NumSeq"].ToString(), ref Continua, TempoLocalizacao, ref Itens, Formato);
                 qtdEventosProcessados++;
                 UltimoLido = Int32.Parse(xOSSAux.dr["NumSeq"].ToString());
             }

@@ -887,8 +887,8 @@ namespace UtilsRoot {
 				try {
 					double dlat = CoordPostToFloat(0, sLat);
 					double dlon = CoordPostToFloat(1, sLon);
-					PointF youw = new PointF(dlat, dlon, "", "");
-					PointF targetCityAndRegion = PointCalculations.CidadeMaisProxima(youw);
+					PointF ponto = new PointF(dlat, dlon, "", "");
+					PointF targetCityAndRegion = PointCalculations.CidadeMaisProxima(ponto);
 					
 					sCidade = targetCityAndRegion.Cidade;
 					sRegiao = targetCityAndRegion.Regiao;
@@ -2017,14 +2017,14 @@ namespace UtilsRoot {
 		}
 		
 		private static string Processa_StatusEnvio_Telecomando(string strpost) {
-			int x;
+			int IdTransOperacao;
 			int StatusEnvio = 0;
 			int CallProgress = 255;		// 255 sem localizaçao
 			int IdTerminal; //IdTerminal; CodMsg
 			int Operadora = 255;
 			int CodMsg = 0;
 			string terminalid = "";
-			int TransOperacao = 0;
+			int IdSequencia = 0;
 			int IdStatus = 0;
 			string IP = "0.0.0.0";
 			int Port = 0;   // impede avanços desnecessarios p/ nao prejudicar processamento
@@ -2034,7 +2034,7 @@ namespace UtilsRoot {
 			bool Continua = true;
 
 			// stauts do envio
-			x = 0;
+			IdTransOperacao = 0;
 			IdStatus = 0;
 			IdTerminal = 0;
 			Port = 0;
@@ -2078,9 +2078,9 @@ namespace UtilsRoot {
 				}
 			}
 
-			// The x argument receives IdTransOperacao, which is -1 when the command has no
-			// operation item. Only that case rebuilds the event here.
-			if(ObtemCmdViaStatus(ref IdTerminal, ref TransOperacao, ref CodMsg, ref terminalid, ref x, ref IdStatus)) {
+			// IdTransOperacao is -1 when the command has no operation item. Only that case
+			// rebuilds the event here.
+			if(ObtemCmdViaStatus(ref IdTerminal, ref IdSequencia, ref CodMsg, ref terminalid, ref IdTransOperacao, ref IdStatus)) {
 				string sqlCmd = "";
 				sqlCmd = sqlCmd + "update tTelecomando set StatusEnvio  = " + StatusEnvio.ToString() + ", ";
 				sqlCmd = sqlCmd +"                        DataHoraRec  = GETDATE(), ";
@@ -2094,7 +2094,7 @@ namespace UtilsRoot {
 				OSS.ExecClose(sqlCmd, "dbZalnoNo");
 				
 				
-				if(x == -1) {
+				if(IdTransOperacao == -1) {
 					resultado = " <TeleEvento> ";
 					resultado = resultado + ProcessaEvento(strpost, ref Continua, -1, "0");
 					resultado = resultado + " </TeleEvento>";

@@ -2,7 +2,7 @@ using UtilsRoot;
 using Xunit;
 
 /// <summary>
-/// J1: every method checks the call rate (per user and method) and then the login.
+/// Every method checks the call rate (per user and method) and then the login.
 /// </summary>
 public class AcessoTests
 {

@@ -1,7 +1,7 @@
 using Xunit;
 
 /// <summary>
-/// J11, J12, J13: geofences, targets and routes: lists, imports and transmissions.
+/// Geofences, targets and routes: lists, imports and transmissions.
 /// </summary>
 public class CercasTests
 {

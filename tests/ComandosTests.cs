@@ -2,7 +2,7 @@ using System.Data;
 using Xunit;
 
 /// <summary>
-/// J6, J7, J8: telecommands queued in tTelecomando, and their status.
+/// Telecommands queued in tTelecomando, and their status.
 /// </summary>
 public class ComandosTests
 {

@@ -4,7 +4,7 @@ using UtilsRoot;
 using Xunit;
 
 /// <summary>
-/// J2, J3, J4: the posts that the center stored, paged and decoded into TeleEvento XML.
+/// The posts that the center stored, paged and decoded into TeleEvento XML.
 /// </summary>
 public class EventosTests
 {

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// J9, J10: pre-defined and formatted messages.
+/// Pre-defined and formatted messages.
 /// </summary>
 public class MensagensTests
 {

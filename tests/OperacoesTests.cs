@@ -1,7 +1,7 @@
 using Xunit;
 
 /// <summary>
-/// J14: operations and configuration profiles, associated with a vehicle and transmitted.
+/// Operations and configuration profiles, associated with a vehicle and transmitted.
 /// </summary>
 public class OperacoesTests
 {

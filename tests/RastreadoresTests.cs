@@ -1,7 +1,7 @@
 using Xunit;
 
 /// <summary>
-/// J5: the trackers' list, all of them or those changed within a period.
+/// The trackers' list, all of them or those changed within a period.
 /// </summary>
 public class RastreadoresTests
 {

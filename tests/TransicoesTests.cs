@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// J15, J16: transition tables sent to a vehicle, and custom commands.
+/// Transition tables sent to a vehicle, and custom commands.
 /// </summary>
 public class TransicoesTests
 {
